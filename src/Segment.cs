@@ -1,0 +1,17 @@
+using System.Drawing;
+
+namespace LanmeLio.Extender
+{
+    /// <summary>One band of a split bar: its name, value, printed text, colour and hint.</summary>
+    internal sealed class Segment
+    {
+        /// <summary>
+        /// Value sizes the band; Text is printed as given and set separately.
+        /// </summary>
+        public string Name;
+        public double Value;
+        public string Text;
+        public Color Color;
+        public string Hint;
+    }
+}
