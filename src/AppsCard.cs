@@ -152,7 +152,7 @@ namespace LanmeLio.Extender
                     Math.Max(T.S(40), nameMax - chipW));
                 Ui.TextFit(g, name, T.Body, Palette.Text, nameL, bodyY, nameW);
                 if (chip != null)
-                    Ui.Chip(g, T, chip, r.Own ? Tone.Warm : Tone.Neutral, nameL + nameW + T.S(8),
+                    Ui.Chip(g, T, chip, r.Own ? Tone.Warn : Tone.Neutral, nameL + nameW + T.S(8),
                         y + (RowH - Ui.ChipHeight(T)) / 2);
                 else if (wide && nameMax - nameW > T.S(90))
                     Ui.TextFit(g, r.Processes > 1 ? r.Exe + " ×" + r.Processes : r.Exe, T.Small, Palette.Faint, nameL + nameW + T.S(8), small, nameMax - nameW - T.S(8));

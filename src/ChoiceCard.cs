@@ -49,7 +49,7 @@ namespace LanmeLio.Extender {
         /// </summary>
         public void SetSteps(params string[] names) { steps = names; }
 
-        public void SetRunning(int currentStep, string newHeadline, string newDetail, double newFraction, string liveText, string newLiveLabel) {
+        public void SetRunning(int currentStep, string newHeadline, string newDetail, double newFraction = -1, string liveText = null, string newLiveLabel = null) {
             // Clearing the result hides the figures, and clearing the side note drops its space
             // from the height.
             result = null; step = currentStep; headline = newHeadline; detail = newDetail;

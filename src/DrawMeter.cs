@@ -50,7 +50,7 @@ namespace LanmeLio.Extender
                 return;
             }
 
-            long? reported = b.DrawW;
+            double? reported = b.DrawW;
             // Only samples with a reported draw are stored; those older than the window are
             // dropped next.
             if (reported.HasValue) points.Add(new Point { T = t, W = reported.Value });

@@ -234,7 +234,7 @@ namespace LanmeLio.Extender
             }
 
             // SavedW is before minus after, so positive means the change lowers draw.
-            r.Status = r.SavedW > 0 ? ResultStatus.Saves : ResultStatus.Costs;
+            r.Status = r.SavedW > 0 ? ResultStatus.Saves : ResultStatus.CostsMore;
             return r;
         }
 
