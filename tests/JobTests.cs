@@ -36,12 +36,18 @@ namespace LanmeLio.Extender.Tests
         {
             string file = Path.Combine(Program.NewDir(), "dump.txt");
             string err;
-            Assert.Equal(0, Program.RunStubbed("--dump \"" + file + "\" --seconds 3", null, out err));
+            // A process that keeps one core busy during the dump must head the list.
+            using (var busy = System.Diagnostics.Process.Start("sh", "-c \"exec yes > /dev/null\""))
+            {
+                try { Assert.Equal(0, Program.RunStubbed("--dump \"" + file + "\" --seconds 3", null, out err)); }
+                finally { busy.Kill(); }
+            }
             string[] lines = File.ReadAllLines(file);
             int head = Array.IndexOf(lines, "exe;cpu_seconds;cpu_percent;gpu;render;video;io_per_s;processes;name;system;own");
             Assert.True(head > 0, string.Join("\n", lines));
-            // The program's own process is listed and marked as its own.
-            Assert.Contains(lines.Skip(head + 1), l => l.StartsWith("batterylifeextender.exe;") && l.EndsWith(";True"));
+            Assert.StartsWith("yes.exe;", lines[head + 1]);
+            // Only the program's own process is marked as its own.
+            Assert.All(lines.Skip(head + 1).Where(l => l.EndsWith(";True")), l => Assert.StartsWith("batterylifeextender.exe;", l));
             Assert.Contains(lines, l => l.StartsWith("seconds 3."));
         }
 
