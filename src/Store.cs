@@ -39,13 +39,16 @@ namespace LanmeLio.Extender
             try { Read(File.ReadAllText(FilePath, Encoding.UTF8)); }
             // The serializer throws ArgumentException on damaged text, and Mono's throws
             // InvalidOperationException.
-            catch (Exception e) when (e is ArgumentException || e is InvalidOperationException)
-            {
-                Records.Clear();
-                Baseline = null;
-                File.Copy(FilePath, FilePath + ".damaged", true);
-                File.Delete(FilePath);
-            }
+            catch (ArgumentException) { SetAside(); }
+            catch (InvalidOperationException) { SetAside(); }
+        }
+
+        void SetAside()
+        {
+            Records.Clear();
+            Baseline = null;
+            File.Copy(FilePath, FilePath + ".damaged", true);
+            File.Delete(FilePath);
         }
 
         /// <summary>Takes the records and baseline from {"experiments":[…],"baseline":{…}}, skipping what can't be read.</summary>

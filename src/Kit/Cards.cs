@@ -774,28 +774,22 @@ namespace LanmeLio.Kit
         }
     }
 
-    /// <summary>The placeholder while a page is being read: a title, a line and a moving bar.</summary>
+    /// <summary>The placeholder while a page is being read: a title and a line.</summary>
     internal sealed class BusyCard : CardBase
     {
         readonly string detail;
-        readonly Timer timer = new Timer();
-        int frame;
 
         public BusyCard(Theme t, string title, string detail) : base(t)
         {
             Title = title;
             this.detail = detail;
-            timer.Interval = 40;
-            timer.Tick += delegate { frame = (frame + 1) % 100; Invalidate(); };
         }
 
-        protected override void OnHandleCreated(EventArgs e) { base.OnHandleCreated(e); timer.Start(); }
-
-        int DetailHeight(int width) { return string.IsNullOrEmpty(detail) ? 0 : Ui.WrappedHeight(detail, T.Body, Math.Max(10, width - Pad * 2)) + T.S(16); }
+        int DetailHeight(int width) { return string.IsNullOrEmpty(detail) ? 0 : Ui.WrappedHeight(detail, T.Body, Math.Max(10, width - Pad * 2)); }
 
         public override int MeasureHeight(int width)
         {
-            return Pad + TitleHeight + DetailHeight(width) + T.S(6) + Pad;
+            return Pad + TitleHeight + DetailHeight(width) + Pad;
         }
 
         protected override void PaintContent(Graphics g)
@@ -803,21 +797,6 @@ namespace LanmeLio.Kit
             int inner = Math.Max(10, Width - Pad * 2), y = Pad + TitleHeight;
             if (!string.IsNullOrEmpty(detail))
                 Ui.Wrapped(g, detail, T.Body, Palette.Muted, new Rectangle(Pad, y, inner, Ui.WrappedHeight(detail, T.Body, inner)));
-            y += DetailHeight(Width);
-            var track = new RectangleF(Pad, y, inner, T.F(6));
-            Ui.Fill(g, Palette.Track, track, track.Height / 2);
-            // A segment a quarter of the track wide runs across it and enters again at the left.
-            float w = inner / 4f, x = Pad - w + (inner + w) * frame / 100f;
-            var state = g.Save();
-            g.SetClip(track);
-            Ui.Fill(g, Palette.Indigo, new RectangleF(x, y, w, track.Height), track.Height / 2);
-            g.Restore(state);
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing) timer.Dispose();
-            base.Dispose(disposing);
         }
     }
 }

@@ -11,10 +11,10 @@ namespace LanmeLio.Kit
         /// <summary>"850 KB", "1.2 MB".</summary>
         public static string Bytes(long bytes)
         {
-            string[] units = { "B", "KB", "MB", "GB", "TB" };
+            string[] units = { "B", "KB", "MB", "GB" };
             double v = bytes;
             int u = 0;
-            while (Math.Abs(v) >= 1000 && u < units.Length - 1) { v /= 1024; u++; }
+            while (v >= 1000 && u < units.Length - 1) { v /= 1024; u++; }
             return v.ToString(u == 0 || v >= 100 ? "0" : "0.#", Inv) + " " + units[u];
         }
 

@@ -33,7 +33,7 @@ namespace LanmeLio.Kit
         public static double? Num(object o, string key)
         {
             object v = Field(o, key);
-            if (v is int || v is long || v is decimal || v is double || v is float) return Convert.ToDouble(v);
+            if (v is int || v is long || v is decimal || v is double) return Convert.ToDouble(v);
             return null;
         }
 

@@ -34,8 +34,7 @@ namespace LanmeLio.Kit
         /// <summary>The redirect link to a site target such as "guide", with the query escaped.</summary>
         public static string Go(string target, IDictionary<string, string> query)
         {
-            string q = string.Join("&", query.Where(p => p.Value != null)
-                .Select(p => Uri.EscapeDataString(p.Key) + "=" + Uri.EscapeDataString(p.Value)));
+            string q = string.Join("&", query.Select(p => Uri.EscapeDataString(p.Key) + "=" + Uri.EscapeDataString(p.Value)));
             return AppInfo.SiteUrl("/go/" + target) + (q.Length > 0 ? "?" + q : "");
         }
 

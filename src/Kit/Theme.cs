@@ -14,8 +14,7 @@ namespace LanmeLio.Kit
     /// <summary>The picture in an app's mark. Analyzer is the Kit's default.</summary>
     public enum MarkGlyph { Analyzer, BatteryCheck }
 
-    /// <summary>An app's mark: a glyph in two colours, drawn in the window header and used as the
-    /// window icon.</summary>
+    /// <summary>An app's mark: a glyph in two colours, drawn in the window header.</summary>
     public sealed class MarkStyle
     {
         /// <summary>The default mark, for apps that have none of their own.</summary>
@@ -53,48 +52,14 @@ namespace LanmeLio.Kit
             var nub = new RectangleF(body.Right + s * 0.02f, y + s * 0.42f, s * 0.07f, s * 0.16f);
             float line = Math.Max(1f, s * 0.06f);
             Ui.Fill(g, Color.White, nub, s * 0.02f);
-            if (Glyph == MarkGlyph.BatteryCheck)
-            {
-                Ui.Fill(g, Primary, body, s * 0.07f);
-                Ui.Stroke(g, Color.White, line, body, s * 0.07f);
-                using (var p = new Pen(Color.White, line * 1.3f) { StartCap = LineCap.Round, EndCap = LineCap.Round, LineJoin = LineJoin.Round })
-                    g.DrawLines(p, new[] {
-                        new PointF(body.X + body.Width * 0.28f, body.Y + body.Height * 0.52f),
-                        new PointF(body.X + body.Width * 0.44f, body.Y + body.Height * 0.74f),
-                        new PointF(body.X + body.Width * 0.74f, body.Y + body.Height * 0.26f) });
-            }
-            else
-            {
-                Ui.Fill(g, Primary, new RectangleF(body.X, body.Y, body.Width * 0.62f, body.Height), s * 0.07f);
-                Ui.Stroke(g, Color.White, line, body, s * 0.07f);
-                using (var p = new Pen(Color.White, line) { LineJoin = LineJoin.Round })
-                    g.DrawLines(p, new[] {
-                        new PointF(body.X + body.Width * 0.12f, body.Y + body.Height * 0.55f),
-                        new PointF(body.X + body.Width * 0.36f, body.Y + body.Height * 0.55f),
-                        new PointF(body.X + body.Width * 0.48f, body.Y + body.Height * 0.22f),
-                        new PointF(body.X + body.Width * 0.60f, body.Y + body.Height * 0.80f),
-                        new PointF(body.X + body.Width * 0.70f, body.Y + body.Height * 0.55f),
-                        new PointF(body.X + body.Width * 0.88f, body.Y + body.Height * 0.55f) });
-            }
+            Ui.Fill(g, Primary, body, s * 0.07f);
+            Ui.Stroke(g, Color.White, line, body, s * 0.07f);
+            using (var p = new Pen(Color.White, line * 1.3f) { StartCap = LineCap.Round, EndCap = LineCap.Round, LineJoin = LineJoin.Round })
+                g.DrawLines(p, new[] {
+                    new PointF(body.X + body.Width * 0.28f, body.Y + body.Height * 0.52f),
+                    new PointF(body.X + body.Width * 0.44f, body.Y + body.Height * 0.74f),
+                    new PointF(body.X + body.Width * 0.74f, body.Y + body.Height * 0.26f) });
             g.SmoothingMode = old;
-        }
-
-        /// <summary>The mark as a window icon, or null where the platform cannot make one.</summary>
-        internal Icon ToIcon()
-        {
-            try
-            {
-                using (var bmp = new Bitmap(32, 32))
-                {
-                    using (Graphics g = Graphics.FromImage(bmp))
-                    {
-                        g.Clear(Color.Transparent);
-                        Draw(g, new RectangleF(0, 0, 32, 32));
-                    }
-                    return Icon.FromHandle(bmp.GetHicon());
-                }
-            }
-            catch (Exception) { return null; }
         }
     }
 
