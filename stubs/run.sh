@@ -4,6 +4,8 @@
 # Mono looks kernel32.dll up in the process itself, so the library is preloaded; the other
 # DLL names (ntdll, setupapi, powrprof, user32) resolve through links lib<name>.so in stubs/lib.
 # There is no libpdh.so: the program then reads no GPU or disk counters.
+# The batteries come from LANMELIO_POWER_SUPPLY (default /sys/class/power_supply); the sounds
+# go to a silent device (alsa.conf).
 # Without a DISPLAY it runs under xvfb-run.
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
@@ -19,6 +21,7 @@ for name in ntdll setupapi powrprof user32; do
 done
 
 export LANMELIO_WINDOWS_INI=${LANMELIO_WINDOWS_INI:-$here/windows.ini}
+export ALSA_CONFIG_PATH=${ALSA_CONFIG_PATH:-$here/alsa.conf}
 export LD_PRELOAD="$lib/libwinstub.so${LD_PRELOAD:+:$LD_PRELOAD}"
 export LD_LIBRARY_PATH="$lib${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 export MONO_IOMAP=all

@@ -1,8 +1,10 @@
 /*
  * Stand-in for the Windows API functions the program declares (src/NativeMethods.cs), so its
  * own code runs under Mono on Linux.
- *   kernel32: process, CPU and power status answered from /proc and /sys/class/power_supply.
- *   setupapi: no battery devices (the battery then comes from --fake-battery).
+ *   kernel32: process and CPU answered from /proc; the power status and the battery driver's
+ *             answers (CreateFileW, DeviceIoControl) from a power-supply folder in the layout of
+ *             /sys/class/power_supply, or the one LANMELIO_POWER_SUPPLY names.
+ *   setupapi: one battery interface per present battery of that folder.
  *   ntdll:    NtQuerySystemInformation is not exported, so the activity reader falls back to
  *             its per-process calls.
  *   powrprof, user32: the power plan, power mode, timeouts, saver threshold and display modes
@@ -10,6 +12,7 @@
  * No PDH: the program then reads no GPU or disk counters.
  */
 #include <dirent.h>
+#include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -56,8 +59,6 @@ intptr_t OpenProcess(DWORD rights, BOOL inherit, int pid)
     snprintf(path, sizeof path, "/proc/%d/stat", pid);
     return pid > 0 && access(path, R_OK) == 0 ? HANDLE_BASE + pid : 0;
 }
-
-BOOL CloseHandle(intptr_t h) { return 1; }
 
 intptr_t GetCurrentProcess(void) { return SELF; }
 
@@ -146,10 +147,16 @@ BOOL QueryFullProcessImageNameW(intptr_t h, DWORD flags, uint16_t *name, DWORD *
 
 typedef struct { uint8_t ACLineStatus, BatteryFlag, BatteryLifePercent, SystemStatusFlag; DWORD BatteryLifeTime, BatteryFullLifeTime; } SYSTEM_POWER_STATUS;
 
+static const char *supplies(void)
+{
+    const char *d = getenv("LANMELIO_POWER_SUPPLY");
+    return d && *d ? d : "/sys/class/power_supply";
+}
+
 static int read_sys(const char *dir, const char *file, char *out, size_t size)
 {
     char path[512];
-    snprintf(path, sizeof path, "/sys/class/power_supply/%s/%s", dir, file);
+    snprintf(path, sizeof path, "%s/%s/%s", supplies(), dir, file);
     FILE *f = fopen(path, "r");
     if (!f) return 0;
     int ok = fgets(out, size, f) != NULL;
@@ -158,26 +165,95 @@ static int read_sys(const char *dir, const char *file, char *out, size_t size)
     return ok;
 }
 
+/* A supply's value as a number; 0 when the file is missing. */
+static int sys_num(const char *dir, const char *file, long long *out)
+{
+    char v[64];
+    if (!read_sys(dir, file, v, sizeof v) || !*v) return 0;
+    *out = strtoll(v, NULL, 10);
+    return 1;
+}
+
+static int is_battery(const char *dir)
+{
+    char v[64];
+    long long present;
+    return read_sys(dir, "type", v, sizeof v) && !strcmp(v, "Battery") && sys_num(dir, "present", &present) && present == 1;
+}
+
+/* ---- the battery driver: a device path names a battery's folder ---- */
+
+#define DEVICE_PREFIX "\\\\?\\power_supply#"
+#define BATTERY_BASE 0x20000000L    /* a battery handle is BATTERY_BASE + the slot of its name */
+#define SLOTS 16
+#define UNKNOWN 0xFFFFFFFFu         /* BATTERY_UNKNOWN_CAPACITY and _VOLTAGE */
+#define UNKNOWN_RATE ((int32_t)0x80000000)
+#define TAG 1
+
+static char opened[SLOTS][256];
+static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
+
+static const char *battery_of(intptr_t h)
+{
+    long slot = h - BATTERY_BASE;
+    return slot >= 0 && slot < SLOTS && opened[slot][0] ? opened[slot] : NULL;
+}
+
+intptr_t CreateFileW(const uint16_t *path, DWORD access, DWORD share, void *security, DWORD creation, DWORD flags, intptr_t template_)
+{
+    char name[256];
+    size_t n = 0, k = strlen(DEVICE_PREFIX);
+    for (; path[n] && n < sizeof name - 1; n++) name[n] = path[n] < 128 ? (char)path[n] : '?';
+    name[n] = 0;
+    if (strncmp(name, DEVICE_PREFIX, k) || strchr(name + k, '/') || !is_battery(name + k)) return -1;
+    intptr_t h = -1;
+    pthread_mutex_lock(&lock);
+    /* A name keeps its slot, so a handle needs no closing. */
+    for (int i = 0; i < SLOTS && h < 0; i++)
+        if (!opened[i][0] || !strcmp(opened[i], name + k)) { snprintf(opened[i], sizeof opened[i], "%s", name + k); h = BATTERY_BASE + i; }
+    pthread_mutex_unlock(&lock);
+    return h;
+}
+
+BOOL CloseHandle(intptr_t h) { return 1; }
+
+/* A value in micro-units as milli-units, or UNKNOWN when the file is missing. */
+static uint32_t milli(const char *dir, const char *file)
+{
+    long long v;
+    return sys_num(dir, file, &v) && v >= 0 ? (uint32_t)(v / 1000) : UNKNOWN;
+}
+
+/* Whether a mains supply of the folder is online; without one listed, whether the battery
+   is not discharging. */
+static int on_line(int discharging)
+{
+    int mains = -1;
+    char v[64];
+    DIR *d = opendir(supplies());
+    struct dirent *e;
+    while (d && (e = readdir(d)))
+        if (e->d_name[0] != '.' && read_sys(e->d_name, "type", v, sizeof v) && !strcmp(v, "Mains")
+            && read_sys(e->d_name, "online", v, sizeof v)) mains = mains == 1 || atoi(v) == 1;
+    if (d) closedir(d);
+    return mains >= 0 ? mains : !discharging;
+}
+
 BOOL GetSystemPowerStatus(SYSTEM_POWER_STATUS *s)
 {
-    int mains = -1, battery = 0, percent = 255, charging = 0, discharging = 0;
+    int battery = 0, percent = 255, charging = 0, discharging = 0;
     char v[64];
-    DIR *d = opendir("/sys/class/power_supply");
+    DIR *d = opendir(supplies());
     struct dirent *e;
     while (d && (e = readdir(d)))
     {
-        if (e->d_name[0] == '.' || !read_sys(e->d_name, "type", v, sizeof v)) continue;
-        if (!strcmp(v, "Mains") && read_sys(e->d_name, "online", v, sizeof v)) mains = mains == 1 || atoi(v) == 1;
-        else if (!strcmp(v, "Battery") && read_sys(e->d_name, "present", v, sizeof v) && atoi(v) == 1)
-        {
-            battery = 1;
-            if (read_sys(e->d_name, "capacity", v, sizeof v)) percent = atoi(v);
-            if (read_sys(e->d_name, "status", v, sizeof v)) { charging |= !strcmp(v, "Charging"); discharging |= !strcmp(v, "Discharging"); }
-        }
+        if (e->d_name[0] == '.' || !is_battery(e->d_name)) continue;
+        battery = 1;
+        if (read_sys(e->d_name, "capacity", v, sizeof v)) percent = atoi(v);
+        if (read_sys(e->d_name, "status", v, sizeof v)) { charging |= !strcmp(v, "Charging"); discharging |= !strcmp(v, "Discharging"); }
     }
     if (d) closedir(d);
-    /* Without a mains supply listed, a machine without a battery runs on mains. */
-    s->ACLineStatus = mains >= 0 ? mains : battery ? !discharging : 1;
+    s->ACLineStatus = on_line(discharging);
     s->BatteryFlag = battery ? (charging ? 8 : 0) : 128;
     s->BatteryLifePercent = battery && percent <= 100 ? percent : 255;
     s->SystemStatusFlag = 0;
@@ -185,29 +261,101 @@ BOOL GetSystemPowerStatus(SYSTEM_POWER_STATUS *s)
     return 1;
 }
 
-intptr_t CreateFileW(const uint16_t *path, DWORD access, DWORD share, void *security, DWORD creation, DWORD flags, intptr_t template_)
-{
-    return -1;
-}
+#define IOCTL_BATTERY_QUERY_TAG 0x00294040u
+#define IOCTL_BATTERY_QUERY_INFORMATION 0x00294044u
+#define IOCTL_BATTERY_QUERY_STATUS 0x0029404Cu
 
 BOOL DeviceIoControl(intptr_t h, DWORD code, void *in, int inSize, void *out, int outSize, int *returned, void *overlapped)
 {
+    const char *bat = battery_of(h);
     *returned = 0;
+    if (!bat || !is_battery(bat)) return 0;
+    /* Only the capacity in percent, no energy: the driver reports relative values. */
+    long long v;
+    int relative = !sys_num(bat, "energy_now", &v) && !sys_num(bat, "energy_full", &v) && sys_num(bat, "capacity", &v);
+    if (code == IOCTL_BATTERY_QUERY_TAG && outSize >= 4)
+    {
+        *(uint32_t *)out = TAG;
+        *returned = 4;
+        return 1;
+    }
+    if (inSize < 8 || *(uint32_t *)in != TAG) return 0;
+    if (code == IOCTL_BATTERY_QUERY_INFORMATION && outSize >= 36 && ((uint32_t *)in)[1] == 0)
+    {
+        /* BATTERY_INFORMATION: capabilities, technology, chemistry, designed and full
+           capacity, two alerts, critical bias, cycle count. */
+        uint32_t *info = out;
+        memset(out, 0, 36);
+        info[0] = 0x80000000u | (relative ? 0x40000000u : 0);   /* system battery, relative */
+        info[3] = relative ? 100 : milli(bat, "energy_full_design");
+        info[4] = relative ? 100 : milli(bat, "energy_full");
+        info[8] = sys_num(bat, "cycle_count", &v) && v > 0 ? (uint32_t)v : 0;
+        *returned = 36;
+        return 1;
+    }
+    if (code == IOCTL_BATTERY_QUERY_STATUS && outSize >= 16)
+    {
+        /* BATTERY_STATUS: power state, remaining capacity, voltage, signed rate. */
+        char status[64] = "";
+        read_sys(bat, "status", status, sizeof status);
+        int charging = !strcmp(status, "Charging"), discharging = !strcmp(status, "Discharging");
+        uint32_t *st = out;
+        st[0] = (on_line(discharging) ? 1 : 0) | (discharging ? 2 : 0) | (charging ? 4 : 0);
+        st[1] = relative ? (sys_num(bat, "capacity", &v) ? (uint32_t)v : UNKNOWN) : milli(bat, "energy_now");
+        st[2] = milli(bat, "voltage_now");
+        uint32_t mw = relative ? UNKNOWN : milli(bat, "power_now");
+        ((int32_t *)st)[3] = mw == UNKNOWN ? UNKNOWN_RATE : discharging ? -(int32_t)mw : (int32_t)mw;
+        *returned = 16;
+        return 1;
+    }
     return 0;
 }
 
 void *LocalFree(void *p) { free(p); return NULL; }
 
-/* ---- setupapi: no battery devices ---- */
+/* ---- setupapi: the present batteries, listed when asked for ---- */
 
-intptr_t SetupDiGetClassDevsW(const GUID *cls, const uint16_t *enumerator, intptr_t hwnd, DWORD flags) { return -1; }
-BOOL SetupDiEnumDeviceInterfaces(intptr_t devs, void *info, const GUID *cls, DWORD index, void *did) { return 0; }
-BOOL SetupDiGetDeviceInterfaceDetailW(intptr_t devs, void *did, void *detail, DWORD size, DWORD *need, void *info)
+typedef struct { int count; char names[SLOTS][256]; } DEVICES;
+typedef struct { DWORD cbSize; GUID cls; DWORD flags; uintptr_t reserved; } DEVICE_INTERFACE_DATA;
+
+intptr_t SetupDiGetClassDevsW(const GUID *cls, const uint16_t *enumerator, intptr_t hwnd, DWORD flags)
 {
-    if (need) *need = 0;
-    return 0;
+    DEVICES *list = calloc(1, sizeof *list);
+    DIR *d = opendir(supplies());
+    struct dirent *e;
+    while (d && (e = readdir(d)) && list->count < SLOTS)
+        if (e->d_name[0] != '.' && is_battery(e->d_name))
+            snprintf(list->names[list->count++], sizeof list->names[0], "%s", e->d_name);
+    if (d) closedir(d);
+    return (intptr_t)list;
 }
-BOOL SetupDiDestroyDeviceInfoList(intptr_t devs) { return 1; }
+
+BOOL SetupDiEnumDeviceInterfaces(intptr_t devs, void *info, const GUID *cls, DWORD index, DEVICE_INTERFACE_DATA *did)
+{
+    DEVICES *list = (DEVICES *)devs;
+    if (index >= (DWORD)list->count) return 0;
+    did->cls = *cls;
+    did->flags = 1;          /* SPINT_ACTIVE */
+    did->reserved = index;
+    return 1;
+}
+
+/* SP_DEVICE_INTERFACE_DETAIL_DATA_W: cbSize, then the device path in UTF-16. */
+BOOL SetupDiGetDeviceInterfaceDetailW(intptr_t devs, DEVICE_INTERFACE_DATA *did, void *detail, DWORD size, DWORD *need, void *info)
+{
+    DEVICES *list = (DEVICES *)devs;
+    char path[300];
+    if (did->reserved >= (uintptr_t)list->count) return 0;
+    int n = snprintf(path, sizeof path, "%s%s", DEVICE_PREFIX, list->names[did->reserved]);
+    DWORD bytes = 4 + (n + 1) * 2;
+    if (need) *need = bytes;
+    if (!detail || size < bytes) return 0;
+    uint16_t *w = (uint16_t *)((char *)detail + 4);
+    for (int i = 0; i <= n; i++) w[i] = (unsigned char)path[i];
+    return 1;
+}
+
+BOOL SetupDiDestroyDeviceInfoList(intptr_t devs) { free((void *)devs); return 1; }
 
 /* ---- the tester's settings file ---- */
 

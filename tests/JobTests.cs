@@ -52,6 +52,23 @@ namespace LanmeLio.Extender.Tests
         }
 
         [Fact]
+        public void DumpReadsTheBatteryFromItsDriver()
+        {
+            string supply = Program.NewDir(), file = Path.Combine(Program.NewDir(), "dump.txt"), err;
+            foreach (string f in new[] { "BAT0/type=Battery", "BAT0/present=1", "BAT0/status=Discharging", "BAT0/energy_full=42000000",
+                "BAT0/energy_now=30000000", "BAT0/power_now=11000000", "AC/type=Mains", "AC/online=0" })
+            {
+                string[] kv = f.Split('=');
+                Directory.CreateDirectory(Path.Combine(supply, Path.GetDirectoryName(kv[0])));
+                File.WriteAllText(Path.Combine(supply, kv[0]), kv[1] + "\n");
+            }
+            Environment.SetEnvironmentVariable("LANMELIO_POWER_SUPPLY", supply);
+            try { Assert.Equal(0, Program.RunStubbed("--dump \"" + file + "\" --seconds 3", null, out err)); }
+            finally { Environment.SetEnvironmentVariable("LANMELIO_POWER_SUPPLY", null); }
+            Assert.Contains("battery found True, on AC False", File.ReadAllLines(file));
+        }
+
+        [Fact]
         public void LiveDashboardShowsThisPcThroughTheStandIn()
         {
             string dir = Program.NewDir(), err;
