@@ -181,11 +181,26 @@ static int is_battery(const char *dir)
     return read_sys(dir, "type", v, sizeof v) && !strcmp(v, "Battery") && sys_num(dir, "present", &present) && present == 1;
 }
 
+#define SLOTS 16
+
+typedef struct { int count; char names[SLOTS][256]; } DEVICES;
+
+/* The present batteries of the folder, the first SLOTS of them. */
+static void list_batteries(DEVICES *list)
+{
+    DIR *d = opendir(supplies());
+    struct dirent *e;
+    list->count = 0;
+    while (d && (e = readdir(d)) && list->count < SLOTS)
+        if (e->d_name[0] != '.' && is_battery(e->d_name))
+            snprintf(list->names[list->count++], sizeof list->names[0], "%s", e->d_name);
+    if (d) closedir(d);
+}
+
 /* ---- the battery driver: a device path names a battery's folder ---- */
 
 #define DEVICE_PREFIX "\\\\?\\power_supply#"
 #define BATTERY_BASE 0x20000000L    /* a battery handle is BATTERY_BASE + the slot of its name */
-#define SLOTS 16
 #define UNKNOWN 0xFFFFFFFFu         /* BATTERY_UNKNOWN_CAPACITY and _VOLTAGE */
 #define UNKNOWN_RATE ((int32_t)0x80000000)
 #define TAG 1
@@ -241,18 +256,16 @@ static int on_line(int discharging)
 
 BOOL GetSystemPowerStatus(SYSTEM_POWER_STATUS *s)
 {
-    int battery = 0, percent = 255, charging = 0, discharging = 0;
+    int percent = 255, charging = 0, discharging = 0;
     char v[64];
-    DIR *d = opendir(supplies());
-    struct dirent *e;
-    while (d && (e = readdir(d)))
+    DEVICES list;
+    list_batteries(&list);
+    for (int i = 0; i < list.count; i++)
     {
-        if (e->d_name[0] == '.' || !is_battery(e->d_name)) continue;
-        battery = 1;
-        if (read_sys(e->d_name, "capacity", v, sizeof v)) percent = atoi(v);
-        if (read_sys(e->d_name, "status", v, sizeof v)) { charging |= !strcmp(v, "Charging"); discharging |= !strcmp(v, "Discharging"); }
+        if (read_sys(list.names[i], "capacity", v, sizeof v)) percent = atoi(v);
+        if (read_sys(list.names[i], "status", v, sizeof v)) { charging |= !strcmp(v, "Charging"); discharging |= !strcmp(v, "Discharging"); }
     }
-    if (d) closedir(d);
+    int battery = list.count > 0;
     s->ACLineStatus = on_line(discharging);
     s->BatteryFlag = battery ? (charging ? 8 : 0) : 128;
     s->BatteryLifePercent = battery && percent <= 100 ? percent : 255;
@@ -315,18 +328,12 @@ void *LocalFree(void *p) { free(p); return NULL; }
 
 /* ---- setupapi: the present batteries, listed when asked for ---- */
 
-typedef struct { int count; char names[SLOTS][256]; } DEVICES;
 typedef struct { DWORD cbSize; GUID cls; DWORD flags; uintptr_t reserved; } DEVICE_INTERFACE_DATA;
 
 intptr_t SetupDiGetClassDevsW(const GUID *cls, const uint16_t *enumerator, intptr_t hwnd, DWORD flags)
 {
-    DEVICES *list = calloc(1, sizeof *list);
-    DIR *d = opendir(supplies());
-    struct dirent *e;
-    while (d && (e = readdir(d)) && list->count < SLOTS)
-        if (e->d_name[0] != '.' && is_battery(e->d_name))
-            snprintf(list->names[list->count++], sizeof list->names[0], "%s", e->d_name);
-    if (d) closedir(d);
+    DEVICES *list = malloc(sizeof *list);
+    list_batteries(list);
     return (intptr_t)list;
 }
 
