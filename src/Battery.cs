@@ -120,9 +120,9 @@ namespace LanmeLio.Extender
             if (packs.Any(p => p.Charging)) r.Charging = true;
 
             // Cycles come from the single most-cycled pack and are not summed. Only values 1–9999
-            // are kept.
-            PackRaw digits = packs.OrderByDescending(p => p.Cycles).First();
-            if (digits.Cycles > 0 && digits.Cycles < 10000) r.Cycles = (int)digits.Cycles;
+            // count, so a pack with an unknown count does not hide another's.
+            PackRaw digits = packs.Where(p => p.Cycles > 0 && p.Cycles < 10000).OrderByDescending(p => p.Cycles).FirstOrDefault();
+            if (digits != null) r.Cycles = (int)digits.Cycles;
 
             // The first pack with a plausible voltage is reported, with no averaging.
             PackRaw withVoltage = packs.FirstOrDefault(p => p.Voltage > 0 && p.Voltage < 100000);

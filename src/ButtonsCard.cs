@@ -67,6 +67,8 @@ namespace LanmeLio.Extender
         {
             FlatButton b = new FlatButton(T, label, kind, glyph);
             b.Click += delegate { if (onClick != null) onClick(); };
+            // After ShowOnly a new button is not in the shown set, so it stays hidden.
+            b.Visible = shownButtons == null;
             AddButton(b);
             buttons.Add(b);
             LayoutChildren();

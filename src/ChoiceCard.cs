@@ -28,6 +28,8 @@ namespace LanmeLio.Extender {
         public FlatButton AddAction(string label, ButtonKind kind, string glyph, Action onClick) {
             var b = new FlatButton(T, label, kind, glyph);
             b.Click += (sender, e) => { if (onClick != null) onClick(); };
+            // A new button is not in the shown set, so it stays hidden until ShowOnly lists it.
+            b.Visible = false;
             AddButton(b); buttons.Add(b);
             return b;
         }
@@ -37,8 +39,8 @@ namespace LanmeLio.Extender {
             // A timer restates a running measurement several times a second; an unchanged set of
             // buttons keeps their visibility as it is, so nothing flickers.
             if (shown.SetEquals(list)) { if (buttons.All(b => b.Parent != null)) { LayoutChildren(); return; } }
-            // This runs on the first call, when the set changes, or when any button has no parent
-            // yet; visibility is then reapplied to every button.
+            // This runs when the set changes, or when any button has no parent yet; visibility is
+            // then reapplied to every button.
             shown = new HashSet<FlatButton>(list);
             foreach (FlatButton b in buttons) b.Visible = shown.Contains(b);
             LayoutChildren();
@@ -389,6 +391,7 @@ namespace LanmeLio.Extender {
             for (int i = 0; i < texts.Length; i++) {
                 var b = new FlatButton(T, texts[i], ButtonKind.Secondary, null);
                 b.Compact = true;
+                b.Visible = footerVisible;
                 int index = i;
                 b.Click += (sender, e) => { SetOption(index); if (OptionChanged != null) OptionChanged(index); };
                 options.Add(b); AddButton(b);

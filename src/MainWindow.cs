@@ -255,6 +255,9 @@ namespace LanmeLio.Extender
             SetSubtitle("Reading this PC…");
             ShowBusy("Reading the battery, programs and settings", "The first numbers appear after a few seconds.");
             string dir = opt.DataDir;
+            // A later Start (a switch to the demo, or a new read) replaces the monitor; this read
+            // is then dropped.
+            PowerMonitor started = monitor;
             // The machine, store and settings are read on a worker. Fields are assigned only in
             // the completion delegate, on the UI thread. The data folder is copied into a local
             // first.
@@ -270,6 +273,7 @@ namespace LanmeLio.Extender
                 return l;
             }, delegate(Loaded l)
             {
+                if (monitor != started) return;
                 machine = l.Machine;
                 store = l.Store;
                 settings = l.Settings;
@@ -287,6 +291,7 @@ namespace LanmeLio.Extender
                 StartSampler(source);
             }, delegate(Exception ex)
             {
+                if (monitor != started) return;
                 // On failure, ready stays false and no sampler runs. "Try again" runs the whole
                 // Start again.
                 KitProgram.LogError(ex);
@@ -409,6 +414,7 @@ namespace LanmeLio.Extender
             // This only matters when captures are taken. ContentReady then waits for 14 timer
             // ticks of 1 s, about 14 s, so the charts have some history.
             if (KitProgram.CaptureDir == null) return;
+            warmTicks = 0;
             Timer t = new Timer();
             t.Interval = 1000;
             t.Tick += delegate { if (++warmTicks < 14) return; t.Stop(); t.Dispose(); ContentReady(); };

@@ -80,7 +80,7 @@ namespace LanmeLio.Extender.Tests
                     if (clicks.Count == 0) { timer.Stop(); w.Close(); return; }
                     FlatButton b = all.OfType<FlatButton>().First(x => x.Text == clicks.Peek());
                     clicks.Dequeue();
-                    w.BeginInvoke(new MethodInvoker(() => typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(b, new object[] { EventArgs.Empty })));
+                    w.BeginInvoke(new MethodInvoker(() => Click(b)));
                 };
                 timer.Start();
                 Application.Run(w);
@@ -89,6 +89,45 @@ namespace LanmeLio.Extender.Tests
             Assert.Equal(2, shown.Count);
             Assert.Contains("Nothing is uploaded", shown[0]);
             Assert.Contains("https://lanmelio.com/apps/battery-life-extender", shown[1]);
+        }
+
+        [Fact]
+        public void DemoChosenWhileThisPcIsReadStaysTheDemo()
+        {
+            using (MainWindow w = new MainWindow(Options.Parse(new string[0])))
+            {
+                // Demo is clicked right after the start, while this PC is read on a worker.
+                w.Shown += delegate { w.BeginInvoke(new MethodInvoker(() => Click(Descendants(w).OfType<FlatButton>().First(b => b.Text == "Demo")))); };
+                Timer timer = new Timer { Interval = 5000 };
+                timer.Tick += delegate { timer.Stop(); w.Close(); };
+                timer.Start();
+                Application.Run(w);
+                timer.Dispose();
+                // The read of this PC ends after the switch: it must not replace the demo's page.
+                Assert.Equal("Demo data · simulated laptop", Field(Field(w, "header"), "subtitle"));
+                Assert.Same(((DemoSource)Field(w, "demoSource")).Settings, Field(w, "settings"));
+            }
+        }
+
+        /// <summary>A private field of the object's class or of a class it derives from.</summary>
+        static object Field(object o, string name)
+        {
+            const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
+            Type t = o.GetType();
+            while (t.GetField(name, Private) == null) t = t.BaseType;
+            return t.GetField(name, Private).GetValue(o);
+        }
+
+        static void Click(Control c) { typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, new object[] { EventArgs.Empty }); }
+
+        [Fact]
+        public void MeasuringCardHidesEveryActionWhenNoneIsListed()
+        {
+            ExperimentCard card = new ExperimentCard(new Theme());
+            FlatButton stop = card.AddAction("Stop", ButtonKind.Secondary, null, null);
+            // While the result is compared, MainWindow lists no action.
+            card.ShowOnly();
+            Assert.False(stop.Visible);
         }
 
         static IEnumerable<Control> Descendants(Control c)
