@@ -88,7 +88,7 @@ namespace LanmeLio.Extender
             nav.Add("Try it and measure", "\uE916");
             nav.Add("Battery wear", "\uE850");
             // The nav index is cast straight to View, so the Add order above must match the View
-            // order. ShowView and RefreshView also rely on index 1 being the settings check.
+            // order.
             nav.Chosen = i => ShowView((View)i);
 
             stat1 = new StatCard(T, "Power draw");
@@ -370,7 +370,7 @@ namespace LanmeLio.Extender
         {
             // The battery state is taken before Add, so a change of battery or power source can be
             // detected after it.
-            bool had = HasBattery, wasOnBattery = OnBattery;
+            bool hadBattery = HasBattery, wasOnBattery = OnBattery;
             monitor.Add(t);
             FeedRun(t);
 
@@ -396,7 +396,7 @@ namespace LanmeLio.Extender
             }
             // Plugging in or unplugging changes which cards belong on a page (the battery prompt,
             // the stats, the wear cards), so the card list is rebuilt, not just refreshed.
-            if (had != HasBattery || wasOnBattery != OnBattery)
+            if (hadBattery != HasBattery || wasOnBattery != OnBattery)
             {
                 // A power source change can come with a setting change (energy saver switching
                 // on), so the settings are read again.
@@ -466,7 +466,7 @@ namespace LanmeLio.Extender
             // present.
             int flags = settings == null || !HasBattery ? 0
                 : SettingsAdvisor.Build(settings, true).Count(a => a.Tone == Tone.Warn || a.Tone == Tone.Bad);
-            nav.SetText(1, flags > 0 ? "Settings check (" + flags.ToString(Inv) + ")" : "Settings check");
+            nav.SetText((int)View.Settings, flags > 0 ? "Settings check (" + flags.ToString(Inv) + ")" : "Settings check");
             FitHeights();
         }
 
@@ -489,7 +489,7 @@ namespace LanmeLio.Extender
                 : monitor.Battery.RelativeOnly ? "relative" : "";
             // The notice is only rebuilt when its key changes. This refresh runs on every tick.
             if (key == noticeKey) return;
-            bool had = notice.HasContent;
+            bool hadNotice = notice.HasContent;
             noticeKey = key;
             switch (key)
             {
@@ -516,7 +516,7 @@ namespace LanmeLio.Extender
             }
             // The notice is in the card list only while it has content, so the list is rebuilt
             // when it appears or goes away. This is deferred, outside the current refresh.
-            if (had != notice.HasContent && nav.Parent != null && nav.Visible)
+            if (hadNotice != notice.HasContent && nav.Parent != null && nav.Visible)
                 Defer(delegate { ShowView(view, false); });
         }
 
@@ -588,10 +588,10 @@ namespace LanmeLio.Extender
 
             // Watts need a total draw in the split. On battery without a draw reading, this page
             // falls back to activity shares, like on the charger.
-            bool onBattery = split.TotalW != null;
+            bool hasWatts = split.TotalW != null;
             List<Segment> segments = new List<Segment>();
-            double top = 0;
-            if (onBattery) segments.Add(new Segment
+            double shownTotal = 0;
+            if (hasWatts) segments.Add(new Segment
             {
                 Name = "Screen and idle laptop", Value = split.BaselineW,
                 Text = N(split.BaselineW, "0.0") + " W",
@@ -601,40 +601,40 @@ namespace LanmeLio.Extender
             foreach (AppRow r in split.Rows.Take(5))
             {
                 // Values are watts, or shares from 0 to 1 without watts. Entries under 0.04 W or
-                // 1% are left out, and only the entries shown count towards top.
-                double w = onBattery ? r.Watts.Value : r.Share;
-                if (w <= (onBattery ? 0.04 : 0.01)) continue;
-                top += w;
+                // 1% are left out, and only the entries shown count towards shownTotal.
+                double w = hasWatts ? r.Watts.Value : r.Share;
+                if (w <= (hasWatts ? 0.04 : 0.01)) continue;
+                shownTotal += w;
                 segments.Add(new Segment
                 {
                     Name = Fmt.Short(r.Name ?? r.Exe, 30), Value = w,
-                    Text = onBattery ? N(w, "0.0") + " W" : N(w * 100, "0") + "%",
+                    Text = hasWatts ? N(w, "0.0") + " W" : N(w * 100, "0") + "%",
                     Color = colors.Of(r.Exe) ?? AppColors.OtherColor,
                     Hint = "CPU " + N(r.Cpu, "0.0") + "%, graphics " + N(r.Gpu, "0.0") + "%",
                 });
             }
-            double apps = onBattery ? split.AppsW : split.Rows.Sum(r => r.Share);
+            double apps = hasWatts ? split.AppsW : split.Rows.Sum(r => r.Share);
             // Whatever the programs draw beyond the five shown becomes "Other programs". Anything
             // under 0.005 is left out.
-            if (apps - top > 0.005) segments.Add(new Segment
+            if (apps - shownTotal > 0.005) segments.Add(new Segment
             {
-                Name = "Other programs", Value = apps - top,
-                Text = onBattery ? N(apps - top, "0.0") + " W" : N((apps - top) * 100, "0") + "%",
+                Name = "Other programs", Value = apps - shownTotal,
+                Text = hasWatts ? N(apps - shownTotal, "0.0") + " W" : N((apps - shownTotal) * 100, "0") + "%",
                 Color = AppColors.OtherColor,
             });
             // The unexplained part is the rest of the measured draw. Without any watts it is none.
-            double unexplained = onBattery ? split.UnexplainedW
+            double unexplained = hasWatts ? split.UnexplainedW
                 : split.Rows.Count == 0 ? 0 : Math.Max(0, 1 - split.Rows.Sum(r => r.Share));
             if (unexplained > 0.005) segments.Add(new Segment
             {
-                Name = onBattery ? "Not explained by programs" : "Interrupts and short-lived programs",
+                Name = hasWatts ? "Not explained by programs" : "Interrupts and short-lived programs",
                 Value = unexplained,
-                Text = onBattery ? N(unexplained, "0.0") + " W" : N(unexplained * 100, "0") + "%",
+                Text = hasWatts ? N(unexplained, "0.0") + " W" : N(unexplained * 100, "0") + "%",
                 Color = AppColors.UnexplainedColor,
-                Hint = onBattery ? "USB devices, radios, a second graphics chip, a bright screen, charging a phone…" : null,
+                Hint = hasWatts ? "USB devices, radios, a second graphics chip, a bright screen, charging a phone…" : null,
             });
 
-            if (onBattery)
+            if (hasWatts)
             {
                 splitCard.Title = "Where the power goes: " + N(split.TotalW.Value, "0.0") + " W "
                     + (sinceStart ? "since the app was opened" : "in the last minute");
@@ -667,7 +667,7 @@ namespace LanmeLio.Extender
             List<AppRow> rows = split.Rows.Where(r => r.Points > 0.001).Take(10).ToList();
             AppRow own = split.Rows.FirstOrDefault(r => r.Own);
             if (own != null && !rows.Contains(own)) { if (rows.Count == 10) rows.RemoveAt(rows.Count - 1); rows.Add(own); }
-            appsCard.Set(rows, colors, onBattery, monitor.Activity != null && monitor.Activity.GpuPercent != null,
+            appsCard.Set(rows, colors, hasWatts, monitor.Activity != null && monitor.Activity.GpuPercent != null,
                 sinceStart ? "Show the last minute" : "Show since start");
 
             // The chart shows watts only on battery with absolute readings. Otherwise it shows
@@ -755,8 +755,7 @@ namespace LanmeLio.Extender
                     it.Value = a.Value;
                     if (a.Tone == Tone.Warn || a.Tone == Tone.Bad) it.Chip("Worth changing", a.Tone);
                     if (a.Try != null && HasBattery) it.Chip("Can be measured", Tone.Neutral);
-                    string uri = a.Uri;
-                    return it.WithAction(a.ButtonText, "\uE713", delegate { SettingsPages.Open(this, uri); });
+                    return it.WithAction(a.ButtonText, "\uE713", delegate { SettingsPages.Open(this, a.Uri); });
                 }));
             }
             tryCard.SetText("Not sure a setting makes a difference? Measure it: the app compares the power draw " +
@@ -801,7 +800,7 @@ namespace LanmeLio.Extender
         private ItemsCard savedCard;
         private FlatButton startButton, stopButton, openButton, doneButton, againButton, newButton, backButton;
 
-        private int phase;
+        private int phaseChoice;
         private ExperimentRun run;
         private RunState shownState;
         private ExperimentResult result;
@@ -810,12 +809,12 @@ namespace LanmeLio.Extender
         private SettingsState quickNow;
         private string savedKey;
         private string baselineOutcome;
-        private LanmeLio.Kit.Tone baselineTone;
+        private Tone baselineTone;
         private bool autoRun;
 
         /// <summary>
         /// Seconds per phase. The order matches the option labels "60 s", "2 min", "3 min", and
-        /// phase indexes into it.
+        /// phaseChoice indexes into it.
         /// </summary>
         private static readonly int[] PhaseChoices = { 60, 120, 180 };
 
@@ -830,7 +829,7 @@ namespace LanmeLio.Extender
         // -------------------------------------------------------------- helpers
 
         private static string Hours(double h) { return Fmt.Duration(TimeSpan.FromHours(Math.Min(99, h))); }
-        private static string Min(double m) { return m >= 90 ? Fmt.Duration(TimeSpan.FromMinutes(m)) : Math.Round(m).ToString("0", Inv) + " min"; }
+        private static string Minutes(double m) { return m >= 90 ? Fmt.Duration(TimeSpan.FromMinutes(m)) : Math.Round(m).ToString("0", Inv) + " min"; }
 
         // ----------------------------------------------------------------- cards
 
@@ -844,7 +843,7 @@ namespace LanmeLio.Extender
             // user typed.
             choice.Changed = i => { RefreshStartCard(true); Relayout(); };
             choice.SetOptions("Measure before and after for", new[] { "60 s", "2 min", "3 min" }, 0);
-            choice.OptionChanged = i => { phase = i; RefreshStartCard(false); };
+            choice.OptionChanged = i => { phaseChoice = i; RefreshStartCard(false); };
             choice.OptionsVisible = true;
 
             startCard = new ButtonsCard(T, "2. Measure it");
@@ -908,7 +907,7 @@ namespace LanmeLio.Extender
         {
             ChangeInfo c = Picked;
             // 60 reads "60 seconds" and 120 reads "2 minutes".
-            string when = PhaseChoices[phase] == 60 ? "60 seconds" : (PhaseChoices[phase] / 60).ToString(Inv) + " minutes";
+            string when = PhaseChoices[phaseChoice] == 60 ? "60 seconds" : (PhaseChoices[phaseChoice] / 60).ToString(Inv) + " minutes";
             startCard.SetText("The app measures the draw for " + when + ", then you make the change, then it "
                 + "measures for " + when + " again. Keep the same programs open, unplug nothing else and leave "
                 + "the laptop alone while it measures."
@@ -994,20 +993,19 @@ namespace LanmeLio.Extender
                     Item it = new Item(r.Status == ResultStatus.Saves ? Tone.Good
                         : r.Status == ResultStatus.CostsMore ? Tone.Bad : Tone.Neutral, r.Title, null);
                     it.Glyph = ChangeInfo.Of(r.Kind).Glyph;
-                    bool no = r.Status == ResultStatus.NoClearDifference;
+                    bool noClearDifference = r.Status == ResultStatus.NoClearDifference;
                     // A positive SavedW means the draw went down, so it is shown with a minus.
-                    it.Value = no ? "No clear difference"
+                    it.Value = noClearDifference ? "No clear difference"
                         : (r.SavedW > 0 ? "−" : "+") + ExperimentCard.W(Math.Abs(r.SavedW));
-                    if (!no && r.MinutesPerCharge != null)
+                    if (!noClearDifference && r.MinutesPerCharge != null)
                         it.Chip(ExperimentCard.Minutes(r.MinutesPerCharge.Value) + " per full charge",
                             r.SavedW > 0 ? Tone.Good : Tone.Bad);
                     it.Detail = r.When.ToString("d MMM yyyy, HH:mm", Inv) + " · " + ExperimentCard.W(r.BeforeW) + " → " + ExperimentCard.W(r.AfterW)
-                        + (no ? " · within the noise of ±" : " · clearly above the noise of ±") + ExperimentCard.W(r.MarginW)
+                        + (noClearDifference ? " · within the noise of ±" : " · clearly above the noise of ±") + ExperimentCard.W(r.MarginW)
                         + " · " + r.PhaseSeconds.ToString(Inv) + " s each";
                     // Removing is deferred, so the list is not rebuilt inside the click of one of
                     // its own items.
-                    ExperimentRecord captured = r;
-                    return it.WithAction("Remove", "\uE74D", delegate { Defer(() => RemoveRecord(captured)); });
+                    return it.WithAction("Remove", "\uE74D", delegate { Defer(() => RemoveRecord(r)); });
                 }));
             if (savedCard.Visible) Relayout();
         }
@@ -1033,7 +1031,7 @@ namespace LanmeLio.Extender
             // to the change's name.
             string label = c.Kind == ChangeKind.Other || c.Kind == ChangeKind.CloseApp ? startCard.BoxText : c.Name;
             if (String.IsNullOrEmpty(label)) label = c.Name;
-            Begin(new ExperimentRun(c.Kind, label, PhaseChoices[phase], false, Now));
+            Begin(new ExperimentRun(c.Kind, label, PhaseChoices[phaseChoice], false, Now));
         }
 
         private void MeasureAgain()
@@ -1176,18 +1174,18 @@ namespace LanmeLio.Extender
             double? w = run.BaselineWatts(out why);
             if (w != null)
             {
-                int? b = settings != null ? settings.Brightness : (int?)null;
+                int? b = settings != null ? settings.Brightness : null;
                 // The brightness is stored with the baseline, so a later brightness change can
                 // prompt a new measurement.
                 store.Baseline = new Baseline(w.Value, BaselineSource.Measured) { When = DateTime.Now, Brightness = b };
                 store.Save();
                 monitor.Saved = store.Baseline;
-                baselineTone = LanmeLio.Kit.Tone.Good;
+                baselineTone = Tone.Good;
                 baselineOutcome = "Baseline: " + N(w.Value, "0.0") + " W"
                     + (b != null ? " at " + b.Value.ToString(Inv) + "% brightness" : "")
                     + ". This is what the laptop draws with the screen on and nothing busy. The split on the first page uses it from now on.";
             }
-            else { baselineTone = LanmeLio.Kit.Tone.Warn; baselineOutcome = why; }
+            else { baselineTone = Tone.Warn; baselineOutcome = why; }
         }
 
         private void RefreshRun()
@@ -1244,7 +1242,7 @@ namespace LanmeLio.Extender
                 default:                                   // Done
                     if (run.OnlyBefore)
                     {
-                        expCard.SetRunning(2, baselineTone == LanmeLio.Kit.Tone.Good ? "Baseline measured" : "No usable baseline",
+                        expCard.SetRunning(2, baselineTone == Tone.Good ? "Baseline measured" : "No usable baseline",
                             baselineOutcome);
                         expCard.ShowOnly(backButton, againButton);
                     }
@@ -1372,18 +1370,18 @@ namespace LanmeLio.Extender
             moreCard = new ItemsCard(T, "Other reasons a battery drains fast");
             batteryCta = new CtaCard(T);
             bankCta = new CtaCard(T);
-            bankCta.Accent = LanmeLio.Kit.Palette.Amber;
+            bankCta.Accent = Palette.Amber;
             moreCard.SetItems(new[]
             {
-                new Item(LanmeLio.Kit.Tone.Info, "It drains with the lid closed",
+                new Item(Tone.Info, "It drains with the lid closed",
                     "Sleep Drain Analyzer shows what happens between closing and opening the lid.")
                     { Glyph = "\uE708" }.WithAction("Sleep Drain Analyzer", "\uE774",
                     delegate { Links.Open(this, AppInfo.SiteUrl("/apps/sleep-drain-analyzer")); }),
-                new Item(LanmeLio.Kit.Tone.Info, "You want the real runtime from full to empty",
+                new Item(Tone.Info, "You want the real runtime from full to empty",
                     "Battery Life Test runs a fixed workload and compares the result with a new battery.")
                     { Glyph = "\uE916" }.WithAction("Battery Life Test", "\uE774",
                     delegate { Links.Open(this, AppInfo.SiteUrl("/apps/battery-life-test")); }),
-                new Item(LanmeLio.Kit.Tone.Info, "The percentage jumps or the laptop shuts down early",
+                new Item(Tone.Info, "The percentage jumps or the laptop shuts down early",
                     "Battery Analyzer shows the health, cycles and capacity history of the pack.")
                     { Glyph = "\uE850" }.WithAction("Battery Analyzer", "\uE774",
                     delegate { Links.Open(this, AppInfo.SiteUrl("/battery-analyzer")); }),
@@ -1427,7 +1425,7 @@ namespace LanmeLio.Extender
                 packCard.Add("Holds now", b.FullMWh != null ? Fmt.WattHours(b.FullMWh.Value / 1000.0) : "not reported");
                 packCard.Add("When new", b.DesignMWh != null ? Fmt.WattHours(b.DesignMWh.Value / 1000.0) : "not reported");
                 packCard.Add("Health", w.Known ? N(w.HealthPercent, "0") + "%" : "not reported",
-                    !w.Known ? LanmeLio.Kit.Tone.Neutral : w.HealthPercent < 60 ? LanmeLio.Kit.Tone.Bad : w.HealthPercent < 80 ? LanmeLio.Kit.Tone.Warn : LanmeLio.Kit.Tone.Good);
+                    !w.Known ? Tone.Neutral : w.HealthPercent < 60 ? Tone.Bad : w.HealthPercent < 80 ? Tone.Warn : Tone.Good);
                 packCard.Add("Lost to wear", w.Known ? Fmt.WattHours(w.LostWh) : "not reported");
                 packCard.Add("Charge cycles", b.Cycles != null ? b.Cycles.Value.ToString(Inv) : "not reported");
                 if (b.Packs > 1) packCard.Add("Packs", b.Packs.ToString(Inv) + " (added together)");
@@ -1439,15 +1437,15 @@ namespace LanmeLio.Extender
                     Value = w.HoursNew.Value, Text = Hours(w.HoursNew.Value), Color = AppColors.BaselineColor });
                 bars.Add(new BarsCard.Bar { Label = "Your battery, your use",
                     Detail = "at " + N((b.FullMWh ?? 0) / 1000.0 / w.HoursNow.Value, "0.0") + " W",
-                    Value = w.HoursNow.Value, Text = Hours(w.HoursNow.Value), Color = LanmeLio.Kit.Palette.Indigo });
+                    Value = w.HoursNow.Value, Text = Hours(w.HoursNow.Value), Color = Palette.Indigo });
                 if (w.HoursQuiet != null) bars.Add(new BarsCard.Bar { Label = "Your battery, programs quiet", Detail = "estimate",
-                    Value = w.HoursQuiet.Value, Text = Hours(w.HoursQuiet.Value), Color = LanmeLio.Kit.Palette.Green });
+                    Value = w.HoursQuiet.Value, Text = Hours(w.HoursQuiet.Value), Color = Palette.Green });
                 runtimeCard.Set(bars,
                     "From 100% to empty at the draw of the last minute. Windows usually puts the laptop " +
                     "to sleep a few percent before empty.");
             }
             RefreshVerdict(b, w);
-            Dictionary<string, string> machine = SiteLinks.Machine(this.machine);
+            Dictionary<string, string> machineParams = SiteLinks.Machine(machine);
             // The design capacity is rounded to whole Wh for the link: 56 780 mWh gives 57.
             string wh = b != null && b.DesignMWh != null ? SiteLinks.Num(Math.Round(b.DesignMWh.Value / 1000.0)) : null;
             batteryCta.Set(w.WearDominates ? "A new battery would help most" : "The battery has lost some of its capacity",
@@ -1456,7 +1454,7 @@ namespace LanmeLio.Extender
                 "Find a compatible battery", "Battery Analyzer");
             batteryCta.PrimaryAction = delegate
             {
-                Links.Open(this, SiteLinks.Go("battery", SiteLinks.With(machine, "wh", wh)));
+                Links.Open(this, SiteLinks.Go("battery", SiteLinks.With(machineParams, "wh", wh)));
             };
             batteryCta.SecondaryAction = delegate { Links.Open(this, AppInfo.SiteUrl("/battery-analyzer")); };
             int watts = BankWatts(monitor.DrawW);
@@ -1483,25 +1481,25 @@ namespace LanmeLio.Extender
         {
             List<Item> items = new List<Item>();
             if (b == null || !b.Found)
-                items.Add(new Item(LanmeLio.Kit.Tone.Info, "No laptop battery here", "Windows reports no battery in this PC, so there is no wear to compare. The demo shows this page for a worn laptop battery.")
+                items.Add(new Item(Tone.Info, "No laptop battery here", "Windows reports no battery in this PC, so there is no wear to compare. The demo shows this page for a worn laptop battery.")
                     { Glyph = "\uE850" }.WithAction("Show demo", "\uE768", ShowDemo));
             else if (!w.Known)
-                items.Add(new Item(LanmeLio.Kit.Tone.Info, "This battery does not report its capacity", "Without the design and full-charge capacity the app can't tell how much runtime wear takes.")
+                items.Add(new Item(Tone.Info, "This battery does not report its capacity", "Without the design and full-charge capacity the app can't tell how much runtime wear takes.")
                     { Glyph = "\uE850" });
             else
             {
                 if (w.MinutesLostToWear != null)
-                    items.Add(new Item(w.MinutesLostToWear.Value < 15 ? LanmeLio.Kit.Tone.Good : w.HealthPercent < 60 ? LanmeLio.Kit.Tone.Bad : LanmeLio.Kit.Tone.Warn,
-                        "Wear takes about " + Min(w.MinutesLostToWear.Value) + " per full charge",
+                    items.Add(new Item(w.MinutesLostToWear.Value < 15 ? Tone.Good : w.HealthPercent < 60 ? Tone.Bad : Tone.Warn,
+                        "Wear takes about " + Minutes(w.MinutesLostToWear.Value) + " per full charge",
                         "The battery holds " + Fmt.WattHours(w.LostWh) + " less than when new. At this draw that is the time you lose, with any setting.")
                         { Glyph = "\uE850" });
                 else
-                    items.Add(new Item(w.HealthPercent < 60 ? LanmeLio.Kit.Tone.Bad : w.HealthPercent < 80 ? LanmeLio.Kit.Tone.Warn : LanmeLio.Kit.Tone.Good,
+                    items.Add(new Item(w.HealthPercent < 60 ? Tone.Bad : w.HealthPercent < 80 ? Tone.Warn : Tone.Good,
                         "The battery holds " + N(w.HealthPercent, "0") + "% of its design capacity", "Unplug the charger to see how many minutes of runtime that is at your use.")
                         { Glyph = "\uE850" });
                 if (w.MinutesLostToApps != null)
-                    items.Add(new Item(w.MinutesLostToApps.Value > 45 ? LanmeLio.Kit.Tone.Warn : LanmeLio.Kit.Tone.Good,
-                        "Busy programs take about " + Min(w.MinutesLostToApps.Value) + " per full charge",
+                    items.Add(new Item(w.MinutesLostToApps.Value > 45 ? Tone.Warn : Tone.Good,
+                        "Busy programs take about " + Minutes(w.MinutesLostToApps.Value) + " per full charge",
                         "Compared with the same laptop doing nothing with the screen on. An estimate, based on the " +
                         "baseline. Nobody works on an idle laptop, so only a part of it can be won back.") { Glyph = "\uE945" }
                         .WithAction("See the programs", null, delegate { Defer(delegate { ShowView(View.Apps); }); }));
@@ -1510,10 +1508,10 @@ namespace LanmeLio.Extender
                     // The verdict needs the minutes lost to wear. From 20 minutes lost to
                     // programs, the programs come first.
                     items.Add(w.WearDominates
-                        ? new Item(LanmeLio.Kit.Tone.Warn, "Verdict: the battery is the bigger problem", "Settings and closed programs help a little. The missing capacity costs more, and only a new battery brings it back.") { Glyph = "\uE946" }
+                        ? new Item(Tone.Warn, "Verdict: the battery is the bigger problem", "Settings and closed programs help a little. The missing capacity costs more, and only a new battery brings it back.") { Glyph = "\uE946" }
                         : w.MinutesLostToApps != null && w.MinutesLostToApps.Value >= 20
-                            ? new Item(LanmeLio.Kit.Tone.Info, "Verdict: start with the programs and settings", w.HealthPercent < 80 ? "They take more than the wear does. The worn battery still costs you time, so a replacement is a fair second step." : "They take more than the wear does. The battery itself is in fair shape.") { Glyph = "\uE946" }
-                            : new Item(LanmeLio.Kit.Tone.Good, "Verdict: nothing big stands out", "The programs are quiet and the battery is in fair shape. Measure single changes to find the rest.") { Glyph = "\uE946" });
+                            ? new Item(Tone.Info, "Verdict: start with the programs and settings", w.HealthPercent < 80 ? "They take more than the wear does. The worn battery still costs you time, so a replacement is a fair second step." : "They take more than the wear does. The battery itself is in fair shape.") { Glyph = "\uE946" }
+                            : new Item(Tone.Good, "Verdict: nothing big stands out", "The programs are quiet and the battery is in fair shape. Measure single changes to find the rest.") { Glyph = "\uE946" });
                 }
             }
             // The items are rebuilt only when a title or detail changes.
