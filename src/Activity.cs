@@ -91,7 +91,7 @@ namespace LanmeLio.Extender
         /// Starts at 1 and is never allowed below 1, so the per-core division in Average cannot
         /// divide by zero. It takes the core count of the last sample accumulated.
         /// </summary>
-        private int logical = 1;
+        private int logicalCpus = 1;
 
         private sealed class Total
         {
@@ -102,7 +102,7 @@ namespace LanmeLio.Extender
         private void Accumulate(ActivitySample a, double? watts)
         {
             double w = a.Seconds;
-            logical = Math.Max(1, a.LogicalCpus);
+            logicalCpus = Math.Max(1, a.LogicalCpus);
             sec += w;
             cpuPct += a.CpuPercent * w;
             if (a.GpuPercent.HasValue) { gpuPct += a.GpuPercent.Value * w; gpuSec += w; }
@@ -169,7 +169,7 @@ namespace LanmeLio.Extender
             }
             // CPU seconds are per core, so use percent of the whole machine —
             // same basis as the busy figure next to it.
-            avg.UnlistedCpu = unlisted / sec / logical * 100;
+            avg.UnlistedCpu = unlisted / sec / logicalCpus * 100;
             // Only trust the average if the battery actually reported over most of the
             // window. Otherwise a gap or two carrying a handful of readings would show
             // a draw that does not represent the window.
@@ -180,7 +180,7 @@ namespace LanmeLio.Extender
                 var r = new AppRow { Exe = kv.Key };
                 // Example: 15 CPU seconds over 30 s on 4 logical CPUs gives 15 / 30 / 4 × 100 =
                 // 12.5 %.
-                r.Cpu = kv.Value.Cpu / sec / logical * 100;
+                r.Cpu = kv.Value.Cpu / sec / logicalCpus * 100;
                 r.IoPerSec = kv.Value.Io / sec;
                 // Divided by the whole window, so gaps where the app was not listed count as zero
                 // use.

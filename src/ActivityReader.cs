@@ -17,11 +17,11 @@ namespace LanmeLio.Extender
     /// </summary>
     sealed class ActivityReader : IDisposable
     {
+        const int SystemProcessInformation = 5;
         /// <summary>
         /// Negative value when read as an int, so it is declared unchecked to compare directly with
         /// the returned status.
         /// </summary>
-        const int SystemProcessInformation = 5;
         const int StatusInfoLengthMismatch = unchecked((int)0xC0000004);
 
         readonly PdhQuery pdh;
@@ -368,9 +368,9 @@ namespace LanmeLio.Extender
 
             // Process loads of 30 and 50 on one 3D engine and 20 on a copy engine give a machine
             // figure of 80.
-            double worst = 0;
-            foreach (double v in totals.Values) worst = Math.Max(worst, v);
-            s.GpuPercent = Math.Min(100, worst);
+            double busiest = 0;
+            foreach (double v in totals.Values) busiest = Math.Max(busiest, v);
+            s.GpuPercent = Math.Min(100, busiest);
 
             foreach (var e in perApp)
             {

@@ -25,7 +25,7 @@ namespace LanmeLio.Extender
         /// Simulate uses this as the number of ticks discarded before a run starts: 10 ticks × 2 s
         /// = 20 s of demo clock.
         /// </summary>
-        public const int Speed = 10;
+        public const int WarmUpTicks = 10;
         public const double StepSeconds = 2.0;
 
         readonly DemoApp[] apps =
@@ -47,7 +47,7 @@ namespace LanmeLio.Extender
         const double DiskBusyAverage = 3.0;
         const double DiskRandom = 2.0;
         const double DiskBytesPerSec = 2400000;
-        const double SystemWatts = 0.0025;
+        const double UnlistedCpuShare = 0.0025;
         const double UiWatts = 2.2;
         const double WattsPerPercentBrightness = 0.05;
         const double RefreshWatts = 0.95;
@@ -57,10 +57,10 @@ namespace LanmeLio.Extender
         const double BluetoothWatts = 0.03;
         const double WifiWatts = 0.35;
         const double SaverWatts = 0.9;
-        const double BatteryWhenSaving = 0.85;
-        const double SaturatedWhenSaving = 0.9;
-        const double ActivityFloor = 1;
-        const double SystwmFloor = 0.4;
+        const double BatterySaverScale = 0.85;
+        const double PowerModeScale = 0.9;
+        const double LoadCentre = 1;
+        const double SystemFloor = 0.4;
         const double RestBackground = 0.01;
         const double NoiseDecay = 0.6;
         const double NoiseStep = 0.55;
@@ -147,8 +147,8 @@ namespace LanmeLio.Extender
                 double scale;
                 // Power mode scales all app activity by 0.9 and battery saver by 0.85. Every other
                 // change leaves activity at full scale.
-                if (applied.HasValue && applied.Value == ChangeKind.PowerMode) scale = SaturatedWhenSaving;
-                else scale = applied.HasValue && applied.Value == ChangeKind.BatterySaver ? BatteryWhenSaving : 1.0;
+                if (applied.HasValue && applied.Value == ChangeKind.PowerMode) scale = PowerModeScale;
+                else scale = applied.HasValue && applied.Value == ChangeKind.BatterySaver ? BatterySaverScale : 1.0;
 
                 var act = new ActivitySample { Seconds = StepSeconds, LogicalCpus = LogicalCpus };
                 double appTotal = 0, cpu = 0, gpu = 0;
@@ -157,13 +157,13 @@ namespace LanmeLio.Extender
                     // The load factor stays near 1: a slow ±0.03 wave, a fast ±0.09 wave and ±0.15
                     // of noise, so it ranges from about 0.73 to 1.27. Phase keeps the apps from
                     // moving in step.
-                    var p = ActivityFloor + 0.03 * Math.Sin(t / 23.0 + a.Phase * 3) + 0.09 * Math.Sin(t / 3.1 + a.Phase) + (rng.NextDouble() - NoiseCenter) * 0.3;
+                    var p = LoadCentre + 0.03 * Math.Sin(t / 23.0 + a.Phase * 3) + 0.09 * Math.Sin(t / 3.1 + a.Phase) + (rng.NextDouble() - NoiseCenter) * 0.3;
                     // Closing an app is modelled as the game launcher alone going to zero, which
                     // removes about 0.85 W.
                     if (applied.HasValue && applied.Value == ChangeKind.CloseApp && a.Exe == "gamelauncher.exe") p = 0;
                     // The prefix match is ordinal and case-sensitive, and the exe names here are
                     // lower case.
-                    if (Quiet) p *= a.System || a.Exe.StartsWith("batterylife", StringComparison.Ordinal) ? SystwmFloor : RestBackground;
+                    if (Quiet) p *= a.System || a.Exe.StartsWith("batterylife", StringComparison.Ordinal) ? SystemFloor : RestBackground;
                     p *= scale;
                     var u = new AppUse
                     {
@@ -180,7 +180,7 @@ namespace LanmeLio.Extender
                     cpu += a.Cpu * p;
                     gpu += u.GpuRender;
                 }
-                act.UnlistedCpuSeconds = SystemWatts / ActivityFloor * LogicalCpus * StepSeconds;
+                act.UnlistedCpuSeconds = UnlistedCpuShare * LogicalCpus * StepSeconds;
                 act.CpuPercent = cpu + 0.25;
                 // Without Quiet the GPU never reads below the idle 14%, scaled like the apps.
                 act.GpuPercent = Quiet ? gpu : Math.Max(gpu, GpuIdle * scale);
@@ -271,7 +271,7 @@ namespace LanmeLio.Extender
             var before = source.Settings;
             // These ticks move the demo clock 20 s and use up the first tick, which has no
             // activity, before the run sees any data.
-            for (int i = 0; i < Speed; i++) source.Next();
+            for (int i = 0; i < WarmUpTicks; i++) source.Next();
             // The run is timed by the demo clock, not by real time.
             run = new ExperimentRun(kind, ChangeInfo.Of(kind).Name, phaseSeconds, false, source.Clock);
             run.SettingsBefore = before;

@@ -6,7 +6,7 @@ namespace LanmeLio.Extender {
     // Keeps the readings and activity windows behind the per-program split of the battery draw.
     internal sealed class PowerMonitor {
         private readonly DrawMeter meter = new DrawMeter();
-        private readonly ActivityWindow minute = new ActivityWindow(60);
+        private readonly ActivityWindow minute = new ActivityWindow(ListSeconds);
         private readonly ActivityWindow session = new ActivityWindow(0);
         private readonly QuietTracker quiet = new QuietTracker();
         private readonly List<KeyValuePair<DateTime, double>> history = new List<KeyValuePair<DateTime, double>>();
@@ -147,17 +147,17 @@ namespace LanmeLio.Extender {
 
         public static SplitResult Split(ActivityAverage avg, Baseline baseline, int? brightness) {
             Score(avg);
-            SplitResult o = new SplitResult();
+            SplitResult result = new SplitResult();
             // The ordinal tie-break keeps the row order stable between refreshes.
-            o.Rows.AddRange(avg.Rows.OrderByDescending(r => r.Points).ThenBy(r => r.Exe, StringComparer.Ordinal));
+            result.Rows.AddRange(avg.Rows.OrderByDescending(r => r.Points).ThenBy(r => r.Exe, StringComparer.Ordinal));
             // A draw of zero or below gives no split. The rows are still scored, but get no watts.
-            o.TotalW = avg.DrawW != null && avg.DrawW.Value > 0 ? avg.DrawW : null;
-            if (o.TotalW == null) return o;
-            double total = o.TotalW.Value;
+            result.TotalW = avg.DrawW != null && avg.DrawW.Value > 0 ? avg.DrawW : null;
+            if (result.TotalW == null) return result;
+            double total = result.TotalW.Value;
 
             double points = avg.Rows.Sum(r => r.Points) + avg.UnlistedCpu;
             double baseW = baseline != null ? baseline.Watts : EstimateBaseline(total, brightness);
-            o.BaselineSource = baseline != null ? baseline.Source : BaselineSource.Estimated;
+            result.BaselineSource = baseline != null ? baseline.Source : BaselineSource.Estimated;
             // For example, at 12 W total, a 5.3 W baseline and 20 points: max 16, min min(7.2,
             // 1.6) = 1.6, so apps = 6.7 W and perPoint = 0.335.
             double maxApps = points * MaxWattsPerPoint;
@@ -165,18 +165,18 @@ namespace LanmeLio.Extender {
             double apps = Math.Max(minApps, Math.Min(maxApps, total - baseW));
             // minApps can exceed total - baseW, so the baseline on the next line shrinks to fit.
             apps = Math.Max(0, Math.Min(total, apps));
-            o.BaselineW = Math.Min(baseW, total - apps);
+            result.BaselineW = Math.Min(baseW, total - apps);
             double perPoint = points > 0 ? apps / points : 0;
-            o.AppsW = 0;
+            result.AppsW = 0;
             // Only listed rows receive watts. The unlisted CPU's part of the apps figure ends up
             // in UnexplainedW. For example, if 2 of the 20 points are unlisted, the rows get 6.03
             // W and 0.67 W is unexplained.
-            foreach (AppRow r in o.Rows) {
+            foreach (AppRow r in result.Rows) {
                 r.Watts = r.Points * perPoint;
-                o.AppsW += r.Watts.Value;
+                result.AppsW += r.Watts.Value;
             }
-            o.UnexplainedW = Math.Max(0, total - o.BaselineW - o.AppsW);
-            return o;
+            result.UnexplainedW = Math.Max(0, total - result.BaselineW - result.AppsW);
+            return result;
         }
     }
 

@@ -5,10 +5,10 @@ namespace LanmeLio.Extender
     /// <summary>One band of a split bar: its name, value, printed text, colour and hint.</summary>
     internal sealed class Segment
     {
+        public string Name;
         /// <summary>
         /// Value sizes the band; Text is printed as given and set separately.
         /// </summary>
-        public string Name;
         public double Value;
         public string Text;
         public Color Color;
