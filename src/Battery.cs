@@ -121,8 +121,8 @@ namespace LanmeLio.Extender
 
             // Cycles come from the single most-cycled pack and are not summed. Only values 1–9999
             // count, so a pack with an unknown count does not hide another's.
-            PackRaw digits = packs.Where(p => p.Cycles > 0 && p.Cycles < 10000).OrderByDescending(p => p.Cycles).FirstOrDefault();
-            if (digits != null) r.Cycles = (int)digits.Cycles;
+            PackRaw mostCycled = packs.Where(p => p.Cycles > 0 && p.Cycles < 10000).OrderByDescending(p => p.Cycles).FirstOrDefault();
+            if (mostCycled != null) r.Cycles = (int)mostCycled.Cycles;
 
             // The first pack with a plausible voltage is reported, with no averaging.
             PackRaw withVoltage = packs.FirstOrDefault(p => p.Voltage > 0 && p.Voltage < 100000);

@@ -259,11 +259,11 @@ namespace LanmeLio.Extender
             else if (cr.HasValue && cr.Value > 0) p.Rate = cr.Value;
             else if (dr.HasValue && (cr.HasValue || discharging)) p.Rate = 0;
             // Missing values take 0xFFFFFFFF, the unknown value the driver itself uses.
-            p.Remaining = remaining ?? 0xFFFFFFFFL;
-            p.Voltage = voltage ?? 0xFFFFFFFFL;
+            p.Remaining = remaining ?? PackRaw.UnknownValue;
+            p.Voltage = voltage ?? PackRaw.UnknownValue;
             p.Online = online; p.Charging = charging; p.Discharging = discharging;
-            p.Full = full ?? 0xFFFFFFFFL;
-            p.Design = design ?? 0xFFFFFFFFL;
+            p.Full = full ?? PackRaw.UnknownValue;
+            p.Design = design ?? PackRaw.UnknownValue;
             // Unknown cycles become 0.
             p.Cycles = cycles ?? 0;
             return p;

@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace LanmeLio.Extender
 {
-    // The maths behind the tester. Kept free of Windows API and relative so it can be tested alone.
+    // The maths behind the tester. Kept free of the Windows API so it can be tested alone.
     //
     // Why this is more careful than checking "both phases beat the baseline by 10%":
     //  - Laptop batteries update their reading once every 15 s or less often, and some only every 2 minutes,
@@ -75,7 +75,7 @@ namespace LanmeLio.Extender
             // grows by √3.
             double rho = Lag1(all, s.MeanW.Value);
             double n = Math.Max(2, Math.Min(all.Length, all.Length * (1 - rho) / (1 + rho)));
-            double poll = Math.Sqrt(v / n);
+            double readingError = Math.Sqrt(v / n);
 
             // The extra millisecond keeps the last point inside the last half-open block. Feed
             // records that point at or past PhaseSeconds.
@@ -86,10 +86,10 @@ namespace LanmeLio.Extender
             List<double> blocks = Blocks(w, end, segs, out mids);
             // The spread of block means catches slow wander that the per-reading estimate misses.
             // With fewer than two non-empty blocks it falls back to that estimate.
-            double block = blocks.Count >= 2 ? Math.Sqrt(Variance(blocks) / blocks.Count) : poll;
+            double blockError = blocks.Count >= 2 ? Math.Sqrt(Variance(blocks) / blocks.Count) : readingError;
 
             // The larger of the two is kept, so neither view of the noise can shrink the margin.
-            s.StdError = Math.Max(poll, block);
+            s.StdError = Math.Max(readingError, blockError);
             s.Df = Math.Max(1, blocks.Count - 1);
 
             // Draw that is still rising or falling is not part of the measurement. Checked over the whole
@@ -148,20 +148,20 @@ namespace LanmeLio.Extender
 
             // Energy is taken only between the first and last drop, which leaves out the partial
             // step before the first one. mWh × 3.6 is joules, so 10 mWh over 36 s is 1 W.
-            double wh = (first.MWh.Value - last.MWh.Value) * 3.6 / dT;
+            double watts = (first.MWh.Value - last.MWh.Value) * 3.6 / dT;
             // This is the average time between energy readings within that span.
             double interval = dT / Math.Max(1, m.Count(p => p.T > first.T && p.T <= last.T));
-            s.MeanW = wh;
+            s.MeanW = watts;
 
             // Each step can be late or early by about half an update interval. That is constant from one
             // phase to the next, so the interval is not random noise in the comparison; but once it
             // differs between the two phases the battery changed how often it reports, which the timing
             // term below would not otherwise see.
             double step = (double)(first.MWh.Value - last.MWh.Value) / (steps.Count - 1);
-            // wh × interval / dT is the wattage error from shifting the span by one reading
+            // watts × interval / dT is the wattage error from shifting the span by one reading
             // interval, and √2 combines both ends. The second term is half an average drop, spread
             // in watts over the span.
-            s.StdError = Math.Sqrt(2.0) * wh * interval / dT + step * 3.6 / dT * 0.5;
+            s.StdError = Math.Sqrt(2.0) * watts * interval / dT + step * 3.6 / dT * 0.5;
             // At least 3 degrees of freedom, so TCritical never exceeds 3.182 on this path.
             s.Df = Math.Max(3, steps.Count - 1);
         }

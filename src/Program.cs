@@ -15,18 +15,18 @@ namespace LanmeLio.Extender
             AppInfo.Init("LanmeLio Battery Life Extender", "extender", Version);
 
             // non-UI diagnostics first
-            string metric = KitProgram.Option(args, "--selftest");
+            string selfTest = KitProgram.Option(args, "--selftest");
             string dump = KitProgram.Option(args, "--dump");
             // The diagnostic modes skip the window. The invariant culture keeps their number
             // format the same on every locale.
-            if (metric != null || dump != null)
+            if (selfTest != null || dump != null)
             {
                 CultureInfo inv = CultureInfo.InvariantCulture;
                 Thread.CurrentThread.CurrentCulture = inv; CultureInfo.DefaultThreadCurrentCulture = inv;
                 try
                 {
                     // --selftest takes precedence when both options are given.
-                    if (metric != null) return SelfTest.Run(metric);
+                    if (selfTest != null) return SelfTest.Run(selfTest);
                     int seconds;
                     // A missing or out-of-range value, outside 3 to 120, falls back to 12 seconds.
                     if (!int.TryParse(KitProgram.Option(args, "--seconds"), out seconds) || seconds < 3 || seconds > 120) seconds = 12;

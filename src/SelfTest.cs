@@ -108,7 +108,7 @@ namespace LanmeLio.Extender
 
             // non-sense capacities
             Check("capacity 0 / unknown / garbage",
-                BatteryMath.Capacity(0) == null && BatteryMath.Capacity(0xFFFFFFFF) == null
+                BatteryMath.Capacity(0) == null && BatteryMath.Capacity(PackRaw.UnknownValue) == null
                 && BatteryMath.Capacity(-1) == null && BatteryMath.Capacity(99999999) == null, null);
             BatteryReading full0 = Read(false, Pack(0, 50000, 0, -9000, true));
             Check("full capacity 0: no health, no division by zero",
@@ -173,10 +173,10 @@ namespace LanmeLio.Extender
 
         static BatteryReading Reading(double? watts, double mwh)
         {
-            // Watts become a negative mW rate, so 12 W becomes -12000. No watts gives 0x80000000,
-            // which is -2147483648, one of the rates treated as unknown above.
+            // Watts become a negative mW rate, so 12 W becomes -12000. No watts gives
+            // Int32.MinValue (0x80000000), one of the rates treated as unknown above.
             return Read(false, Pack(40000, 50000, (long)mwh,
-                watts == null ? unchecked((int)0x80000000) : -(long)(watts.Value * 1000), true));
+                watts == null ? Int32.MinValue : -(long)(watts.Value * 1000), true));
         }
         static void Draw()
         {
@@ -279,16 +279,16 @@ namespace LanmeLio.Extender
             s.Apps["a.exe"] = new AppUse(); s.Apps["b.exe"] = new AppUse();
             // Pid 99 has no program, so its 5% is credited to nobody.
             Dictionary<int, string> map = new Dictionary<int, string> { { 1, "a.exe" }, { 2, "a.exe" }, { 3, "b.exe" } };
-            string e3 = "_luid_0x0_0x1_phys_0_eng_0_engtype_3D";
+            string render3d = "_luid_0x0_0x1_phys_0_eng_0_engtype_3D";
             string dec = "_luid_0x0_0x1_phys_0_eng_5_engtype_VideoDecode";
             string copy = "_luid_0x0_0x1_phys_0_eng_7_engtype_Copy";
             ActivityMath.Gpu(s, new[] {
-                new KeyValuePair<string, double>("pid_1" + e3, 10),
-                new KeyValuePair<string, double>("pid_2" + e3, 15),   // same program, another window
+                new KeyValuePair<string, double>("pid_1" + render3d, 10),
+                new KeyValuePair<string, double>("pid_2" + render3d, 15),   // same program, another window
                 new KeyValuePair<string, double>("pid_1" + dec, 40),   // video decoding, not drawing
-                new KeyValuePair<string, double>("pid_3" + e3, 20),
+                new KeyValuePair<string, double>("pid_3" + render3d, 20),
                 new KeyValuePair<string, double>("pid_3" + copy, 90),  // data copies do not draw either
-                new KeyValuePair<string, double>("pid_99" + e3, 5) }, map);
+                new KeyValuePair<string, double>("pid_99" + render3d, 5) }, map);
             // a.exe's 3D engine sums 10 + 15 = 25 across its two processes. Its video engine is
             // 40, and the busiest engine gives 40 overall.
             Check("per program: sum per engine, then the busiest engine",
@@ -413,7 +413,7 @@ namespace LanmeLio.Extender
             // The first noise value is drawn at full spread, so the series needs no warm-up and
             // the first readings are as noisy as the last.
             double noise = Gauss(rng) * sigma;
-            double old = 0;
+            double gauge = 0;
             double mwh = 30000;
             int k = 0;
             for (double t = 2; t <= seconds; t += 2, k++)
@@ -425,10 +425,10 @@ namespace LanmeLio.Extender
                 mwh -= w * 2 / 3.6;
                 // The first step always sets the value because k starts at 0, so no point ever
                 // carries the starting 0 W. With hold = 5, the gauge repeats one value for 10 s.
-                if (k % hold == 0) old = Math.Round(w, 2);     // a gauge that updates this often
+                if (k % hold == 0) gauge = Math.Round(w, 2);     // a gauge that updates this often
                 // Remaining energy is floored to whole 10 mWh steps, so small per-step drops often
                 // show no change at all.
-                list.Add(new PhasePoint { T = t, Watts = old, MWh = (long)(Math.Floor(mwh / 10) * 10), Cpu = 5, Gpu = 3 });
+                list.Add(new PhasePoint { T = t, Watts = gauge, MWh = (long)(Math.Floor(mwh / 10) * 10), Cpu = 5, Gpu = 3 });
             }
             return list;
         }
@@ -839,7 +839,7 @@ namespace LanmeLio.Extender
                 ActivityWindow window = new ActivityWindow(0);
                 DateTime start = DateTime.UtcNow;
                 lines.AppendLine("from " + start.ToString("o", Inv));
-                double worst = 0;
+                double totalCostMs = 0;
                 int steps = 0;
                 DateTime stop = start.AddSeconds(seconds);
                 while (DateTime.UtcNow < stop)
@@ -851,7 +851,7 @@ namespace LanmeLio.Extender
                     Tick tick = src.Next();
                     // This adds up the cost of every read. It is divided by the number of steps to
                     // give the average step cost.
-                    worst += sw.Elapsed.TotalMilliseconds;
+                    totalCostMs += sw.Elapsed.TotalMilliseconds;
                     steps++;
                     window.Add(tick.T, tick.Activity, null);
                     // This is true only after the last read, so the battery line appears once.
@@ -868,7 +868,7 @@ namespace LanmeLio.Extender
                 names.Apply(top);
                 lines.AppendLine("administrator " + new System.Security.Principal.WindowsPrincipal(System.Security.Principal.WindowsIdentity.GetCurrent()).IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator));
                 lines.AppendLine("method " + src.Reader.Method + ", GPU counters " + src.Reader.HasGpuCounters +
-                                 ", step cost " + (worst / Math.Max(1, steps)).ToString("0.0", Inv) +
+                                 ", step cost " + (totalCostMs / Math.Max(1, steps)).ToString("0.0", Inv) +
                                  " ms, own CPU " + ((me.TotalProcessorTime - cpu0).TotalMilliseconds /
                                    Math.Max(0.1, avg.Seconds) / Environment.ProcessorCount / 10d).ToString("0.000", Inv) + "% of the PC");
                 lines.AppendLine(string.Format(Inv,
