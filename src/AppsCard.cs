@@ -24,7 +24,7 @@ namespace LanmeLio.Extender
         private readonly FlatButton mode;
         private List<AppRow> rows = new List<AppRow>();
         private AppColors colors = new AppColors();
-        private bool watts, gpu;
+        private bool haveWatts, haveGpu;
 
         public AppsCard(Theme t) : base(t)
         {
@@ -43,8 +43,8 @@ namespace LanmeLio.Extender
             // Only the first RowCount rows are kept.
             rows = list.Take(RowCount).ToList();
             colors = newColors;
-            watts = haveWatts;
-            gpu = haveGpu;
+            this.haveWatts = haveWatts;
+            this.haveGpu = haveGpu;
             if (mode.Text != modeText) mode.SetText(modeText);
             mode.Compact = true;
             LayoutChildren();
@@ -57,7 +57,7 @@ namespace LanmeLio.Extender
         public override int MeasureHeight(int width)
         {
             return Pad + TitleHeight + HeadH + RowCount * RowH + T.S(8)
-                + Ui.WrappedHeight(Footnote, T.Small, Math.Max(RowCount, width - Pad * 2))
+                + Ui.WrappedHeight(Footnote, T.Small, Math.Max(10, width - Pad * 2))
                 + Pad - T.S(2);
         }
 
@@ -90,10 +90,10 @@ namespace LanmeLio.Extender
             // column has zero width (ioR equals estL) and its header and values are skipped.
             bool wide = Width >= T.S(640);
             int right = Width - Pad;
-            int disk = wide ? T.S(110) : T.S(48);
-            int value = T.S(58);
-            int estR = right - disk - T.S(10);
-            int estL = estR - value;
+            int barW = wide ? T.S(110) : T.S(48);
+            int estW = T.S(58);
+            int estR = right - barW - T.S(10);
+            int estL = estR - estW;
             int ioR = estL - T.S(wide ? 96 : 0);
             int gpuR = ioR - T.S(78);
             int cpuR = gpuR - T.S(66);
@@ -105,7 +105,7 @@ namespace LanmeLio.Extender
             col("CPU", cpuR, T.S(62));
             col("GRAPHICS", gpuR, T.S(74));
             if (wide) col("DATA I/O", ioR, T.S(92));
-            Ui.TextFit(g, watts ? "ESTIMATE" : "ACTIVITY", T.Label, Palette.Muted, estL + T.S(14), y, right - estL - T.S(14));
+            Ui.TextFit(g, haveWatts ? "ESTIMATE" : "ACTIVITY", T.Label, Palette.Muted, estL + T.S(14), y, right - estL - T.S(14));
 
             // The footnote sits below all RowCount rows, even when fewer are listed, to match
             // MeasureHeight.
@@ -123,8 +123,8 @@ namespace LanmeLio.Extender
 
             // The bar scale has a floor of 0.5 W, or a 0.05 share, so a nearly idle list does not
             // fill every bar. A missing wattage counts as zero.
-            double max = Math.Max(watts ? 0.5 : 0.05,
-                rows.Max(r => watts ? (r.Watts ?? 0) : r.Share));
+            double max = Math.Max(haveWatts ? 0.5 : 0.05,
+                rows.Max(r => haveWatts ? (r.Watts ?? 0) : r.Share));
             int lineH = Ui.Measure("Ag", T.Body).Height;
             int subH = Ui.Measure("Ag", T.Small).Height;
 
@@ -133,7 +133,7 @@ namespace LanmeLio.Extender
                 var r = rows[i];
                 // Each text is centred in the row by its own font's height.
                 int bodyY = y + (RowH - lineH) / 2;
-                int small = y + (RowH - subH) / 2;
+                int smallY = y + (RowH - subH) / 2;
                 // Separators go between rows only, never above the first.
                 if (i > 0) using (var p = new Pen(Palette.Track, 1f)) g.DrawLine(p, Pad, y, right, y);
 
@@ -155,21 +155,21 @@ namespace LanmeLio.Extender
                     Ui.Chip(g, T, chip, r.Own ? Tone.Warn : Tone.Neutral, nameL + nameW + T.S(8),
                         y + (RowH - Ui.ChipHeight(T)) / 2);
                 else if (wide && nameMax - nameW > T.S(90))
-                    Ui.TextFit(g, r.Processes > 1 ? r.Exe + " ×" + r.Processes : r.Exe, T.Small, Palette.Faint, nameL + nameW + T.S(8), small, nameMax - nameW - T.S(8));
+                    Ui.TextFit(g, r.Processes > 1 ? r.Exe + " ×" + r.Processes : r.Exe, T.Small, Palette.Faint, nameL + nameW + T.S(8), smallY, nameMax - nameW - T.S(8));
 
                 TextRight(g, Pct(r.Cpu), T.Body, Palette.Text, cpuR, bodyY, T.S(62));
-                TextRight(g, gpu ? Pct(r.Gpu) : "n/a", T.Body, Palette.Text, gpuR, bodyY, T.S(74));
+                TextRight(g, haveGpu ? Pct(r.Gpu) : "n/a", T.Body, Palette.Text, gpuR, bodyY, T.S(74));
                 if (wide) TextRight(g, Rate(r.IoPerSec), T.Body, Palette.Text, ioR, bodyY, T.S(92));
 
                 // Share is a fraction, so it is shown as a percentage; watts are shown as they
                 // are.
-                double share = watts ? (r.Watts ?? 0) : r.Share;
-                string est = watts
+                double share = haveWatts ? (r.Watts ?? 0) : r.Share;
+                string est = haveWatts
                     ? (share < 0.05 ? "< 0.1 W" : share.ToString("0.0", CultureInfo.InvariantCulture) + " W")
                     : Pct(share * 100);
-                TextRight(g, est, T.BodyBold, Palette.Text, estL, bodyY, value);
+                TextRight(g, est, T.BodyBold, Palette.Text, estL, bodyY, estW);
 
-                Ui.Bar(g, new RectangleF(right - disk, y + RowH / 2f - T.F(3.5), disk, T.F(7)), share / max, c, Palette.Track);
+                Ui.Bar(g, new RectangleF(right - barW, y + RowH / 2f - T.F(3.5), barW, T.F(7)), share / max, c, Palette.Track);
                 y += RowH;
             }
         }
@@ -232,15 +232,15 @@ namespace LanmeLio.Extender
             int lineH = Ui.Measure("Ag", T.BodyBold).Height;
             foreach (var b in bars)
             {
-                var value = Ui.Measure(b.Text, T.BodyBold);
+                var valueSize = Ui.Measure(b.Text, T.BodyBold);
                 // The label stops 12 scaled pixels short of the value text on the right.
-                Ui.TextFit(g, b.Label, T.BodyBold, Palette.Text, r.Left, y, r.Width - value.Width - T.S(12));
+                Ui.TextFit(g, b.Label, T.BodyBold, Palette.Text, r.Left, y, r.Width - valueSize.Width - T.S(12));
                 int labelW = Ui.Measure(b.Label, T.BodyBold).Width;
                 // Detail is only drawn when at least 60 scaled pixels remain between the label and
                 // the value.
-                if (!string.IsNullOrEmpty(b.Detail) && labelW + T.S(60) < r.Width - value.Width)
-                    Ui.TextFit(g, b.Detail, T.Small, Palette.Muted, r.Left + labelW + T.S(10), y + T.S(1), r.Width - value.Width - labelW - T.S(24));
-                Ui.TextAt(g, b.Text, T.BodyBold, Palette.Text, r.Right - value.Width, y);
+                if (!string.IsNullOrEmpty(b.Detail) && labelW + T.S(60) < r.Width - valueSize.Width)
+                    Ui.TextFit(g, b.Detail, T.Small, Palette.Muted, r.Left + labelW + T.S(10), y + T.S(1), r.Width - valueSize.Width - labelW - T.S(24));
+                Ui.TextAt(g, b.Text, T.BodyBold, Palette.Text, r.Right - valueSize.Width, y);
                 Ui.Bar(g, new RectangleF(r.Left, y + lineH + T.S(6), r.Width, T.F(12)),
                     b.Value / max, b.Color, Palette.Track);
                 y += RowH;

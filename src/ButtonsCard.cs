@@ -134,7 +134,7 @@ namespace LanmeLio.Extender
         protected override void LayoutChildren()
         {
             int inner = Math.Max(10, Width - Pad * 2);
-            // Apply the recipe here so the real Width decides each button's wrapping width.
+            // Apply the theme here so the real Width decides each button's wrapping width.
             foreach (FlatButton b in buttons) b.SetTheme(T);
             // Must follow the same steps as MeasureHeight, or the measured height will not fit the
             // placed buttons.

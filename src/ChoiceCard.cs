@@ -69,7 +69,7 @@ namespace LanmeLio.Extender {
         /// <summary>
         /// Figures appear only for a finished result that had enough data.
         /// </summary>
-        bool Big { get { return result != null && result.Status != ResultStatus.NeedsLonger; } }
+        bool ShowsFigures { get { return result != null && result.Status != ResultStatus.NeedsLonger; } }
 
         int StepsHeight { get { return T.S(34); } }
         /// <summary>
@@ -91,7 +91,7 @@ namespace LanmeLio.Extender {
             int h = Pad + TitleHeight + StepsHeight + T.S(14) + Ui.WrappedHeight(headline ?? "", T.CardTitle, tw);
             if (!string.IsNullOrEmpty(detail)) h += T.S(6) + Ui.WrappedHeight(detail, T.Body, tw);
             if (fraction >= 0) h += T.S(16) + T.S(8);
-            if (Big) h += T.S(16) + FiguresHeight;
+            if (ShowsFigures) h += T.S(16) + FiguresHeight;
             if (!string.IsNullOrEmpty(side)) h += T.S(10) + Ui.WrappedHeight(side, T.Small, width - Pad * 2);
             return h + ButtonsHeight + Pad;
         }
@@ -100,8 +100,8 @@ namespace LanmeLio.Extender {
             get {
                 // These are the same sample strings PaintFigures measures to step down a cell, so
                 // this height matches what it draws.
-                Size zero = Ui.Measure("A", T.Label), big = Ui.Measure("8", T.Big), small = Ui.Measure("A", T.Small);
-                return zero.Height + T.S(4) + big.Height + T.S(2) + small.Height;
+                Size label = Ui.Measure("A", T.Label), big = Ui.Measure("8", T.Big), small = Ui.Measure("A", T.Small);
+                return label.Height + T.S(4) + big.Height + T.S(2) + small.Height;
             }
         }
 
@@ -123,11 +123,11 @@ namespace LanmeLio.Extender {
             int hh = Ui.WrappedHeight(headline ?? "", T.CardTitle, tw);
             Ui.Wrapped(g, headline ?? "", T.CardTitle, tone == Tone.Neutral ? Palette.Text : Palette.Ink(tone), new Rectangle(Pad, y, tw, hh));
             if (live != null) {
-                Size a = Ui.Measure(live, T.Big), b = Ui.Measure(liveLabel ?? "", T.Small);
+                Size liveSize = Ui.Measure(live, T.Big), labelSize = Ui.Measure(liveLabel ?? "", T.Small);
                 // The live number sits right-aligned and raised above the headline's top, with its
                 // label directly beneath it.
-                Ui.TextAt(g, live, T.Big, Palette.Text, Width - Pad - a.Width, y - T.S(8));
-                Ui.TextAt(g, liveLabel ?? "", T.Small, Palette.Muted, Width - Pad - b.Width, y - T.S(8) + a.Height);
+                Ui.TextAt(g, live, T.Big, Palette.Text, Width - Pad - liveSize.Width, y - T.S(8));
+                Ui.TextAt(g, liveLabel ?? "", T.Small, Palette.Muted, Width - Pad - labelSize.Width, y - T.S(8) + liveSize.Height);
             }
             y += hh;
 
@@ -142,7 +142,7 @@ namespace LanmeLio.Extender {
                 y += T.S(16) + T.S(8);
             }
 
-            if (Big) { PaintFigures(g, y + T.S(16), tone); y += T.S(16) + FiguresHeight; }
+            if (ShowsFigures) { PaintFigures(g, y + T.S(16), tone); y += T.S(16) + FiguresHeight; }
             if (!string.IsNullOrEmpty(side))
                 Ui.Wrapped(g, side, T.Small, Palette.Muted, new Rectangle(Pad, y + T.S(10), Width - Pad * 2, Ui.WrappedHeight(side, T.Small, Width - Pad * 2)));
         }

@@ -71,7 +71,7 @@ namespace LanmeLio.Extender
             return rows * T.S(36) + (rows - 1) * T.S(8);
         }
 
-        /// <summary>The button recipe is applied while this layout runs, not at measure time.</summary>
+        /// <summary>The buttons' theme is applied while this layout runs, not at measure time.</summary>
         protected override void LayoutChildren()
         {
             // The theme goes first so Rows wraps by the widths it gives the buttons.

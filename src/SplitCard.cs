@@ -57,14 +57,14 @@ namespace LanmeLio.Extender
         // one or two segments exist — it does not reserve three empty columns.
         private int LegendRows(int inner, Action<Segment, int, int> place)
         {
-            int x = 0, rows = 1, box = T.S(22);
+            int x = 0, rows = 1, rowH = T.S(22);
             foreach (var p in segments)
             {
                 var w = T.S(16) + Ui.Measure(p.Name, T.Small).Width + T.S(6) + Ui.Measure(p.Text, T.SmallBold).Width;
                 // A box wraps only when it is not first on its row, so a box wider than the card
                 // keeps its own row instead of leaving an empty one above it.
                 if (x > 0 && x + w > inner) { x = 0; rows++; }
-                if (place != null) place(p, x, (rows - 1) * box);
+                if (place != null) place(p, x, (rows - 1) * rowH);
                 x += w + T.S(20);
             }
             return rows;
@@ -130,7 +130,7 @@ namespace LanmeLio.Extender
             }
 
             int top = Pad + TitleHeight + BarHeight + T.S(12);
-            var shown = LegendRows(Width - Pad * 2, (p, x, y) =>
+            var legendRows = LegendRows(Width - Pad * 2, (p, x, y) =>
             {
                 int left = Pad + x, t = top + y;
                 Ui.Fill(g, p.Color, new RectangleF(left, t + T.F(4), T.F(10), T.F(10)), T.F(3));
@@ -146,7 +146,7 @@ namespace LanmeLio.Extender
                 int h = Ui.WrappedHeight(note, T.Small, width);
                 // This follows the same row count and spacing as MeasureHeight so the note fits
                 // the height measured for it.
-                int t = top + Math.Max(1, shown) * T.S(22) + T.S(8);
+                int t = top + Math.Max(1, legendRows) * T.S(22) + T.S(8);
                 Ui.Wrapped(g, note, T.Small, Palette.Muted, new Rectangle(Pad, t, width, h));
             }
         }
