@@ -67,18 +67,18 @@ namespace LanmeLio.Kit
 
         /// <summary>The button sits at the right of the text when the text keeps 200 scaled pixels,
         /// otherwise under it.</summary>
-        bool Side(int width) { return buttonShown && width - Pad - TextLeft - button.Width - T.S(16) >= T.S(200); }
-        int TextWidth(int width) { return Math.Max(T.S(60), width - Pad - TextLeft - (Side(width) ? button.Width + T.S(16) : 0)); }
+        bool ButtonBeside(int width) { return buttonShown && width - Pad - TextLeft - button.Width - T.S(16) >= T.S(200); }
+        int TextWidth(int width) { return Math.Max(T.S(60), width - Pad - TextLeft - (ButtonBeside(width) ? button.Width + T.S(16) : 0)); }
         int RowHeight(int width)
         {
             int h = Math.Max(T.S(20), Ui.WrappedHeight(text, T.Body, TextWidth(width)));
-            return Side(width) ? Math.Max(h, button.Height) : h;
+            return ButtonBeside(width) ? Math.Max(h, button.Height) : h;
         }
 
         public override int MeasureHeight(int width)
         {
             if (!HasContent) return 0;
-            return Pad + RowHeight(width) + (buttonShown && !Side(width) ? T.S(12) + button.Height : 0) + Pad;
+            return Pad + RowHeight(width) + (buttonShown && !ButtonBeside(width) ? T.S(12) + button.Height : 0) + Pad;
         }
 
         protected override void LayoutChildren()
@@ -86,7 +86,7 @@ namespace LanmeLio.Kit
             button.SetTheme(T);
             if (!buttonShown) return;
             int row = RowHeight(Width);
-            button.Location = Side(Width)
+            button.Location = ButtonBeside(Width)
                 ? new Point(Width - Pad - button.Width, Pad + (row - button.Height) / 2)
                 : new Point(TextLeft, Pad + row + T.S(12));
         }
@@ -445,15 +445,15 @@ namespace LanmeLio.Kit
             int chipH = Ui.ChipHeight(T), y = Pad + TitleHeight;
             // The buttons share one column at the right, as wide as the widest, so the values line
             // up; it is used while the text keeps at least 220 scaled pixels beside it.
-            int column = buttons.Where(b => b != null).Select(b => b.Width).DefaultIfEmpty(0).Max();
-            bool side = column > 0 && right - TextLeft - column - T.S(16) >= T.S(220);
+            int columnWidth = buttons.Where(b => b != null).Select(b => b.Width).DefaultIfEmpty(0).Max();
+            bool side = columnWidth > 0 && right - TextLeft - columnWidth - T.S(16) >= T.S(220);
             for (int i = 0; i < items.Count; i++)
             {
                 Item it = items[i];
                 FlatButton b = buttons[i];
                 if (i > 0) y += RowGap;
                 var r = new Row { Top = y };
-                r.TextW = Math.Max(T.S(60), (side ? right - column - T.S(16) : right) - TextLeft);
+                r.TextW = Math.Max(T.S(60), (side ? right - columnWidth - T.S(16) : right) - TextLeft);
                 int valueW = string.IsNullOrEmpty(it.Value) ? 0 : Ui.Measure(it.Value, T.BodyBold).Width;
                 r.ValueBelow = valueW > 0 && r.TextW - valueW - T.S(12) < T.S(140);
                 r.TitleW = valueW > 0 && !r.ValueBelow ? r.TextW - valueW - T.S(12) : r.TextW;
@@ -709,8 +709,8 @@ namespace LanmeLio.Kit
         public override int MeasureHeight(int width)
         {
             int h = Pad + HeadingHeight(width) + TextHeight(width);
-            int rows = ButtonFlow.Rows(T, buttons, 0, 0, TextWidth(width), false);
-            return h + (rows > 0 ? T.S(18) + rows : 0) + Pad;
+            int buttonsHeight = ButtonFlow.Rows(T, buttons, 0, 0, TextWidth(width), false);
+            return h + (buttonsHeight > 0 ? T.S(18) + buttonsHeight : 0) + Pad;
         }
 
         protected override void LayoutChildren()
@@ -745,24 +745,24 @@ namespace LanmeLio.Kit
             AddButton(button);
         }
 
-        bool Side(int width) { return width - Pad * 2 - button.Width - T.S(16) >= T.S(200); }
-        int TextWidth(int width) { return Math.Max(T.S(60), width - Pad * 2 - (Side(width) ? button.Width + T.S(16) : 0)); }
+        bool ButtonBeside(int width) { return width - Pad * 2 - button.Width - T.S(16) >= T.S(200); }
+        int TextWidth(int width) { return Math.Max(T.S(60), width - Pad * 2 - (ButtonBeside(width) ? button.Width + T.S(16) : 0)); }
         int RowHeight(int width)
         {
             int h = Ui.WrappedHeight(Line, T.Body, TextWidth(width));
-            return Side(width) ? Math.Max(h, button.Height) : h;
+            return ButtonBeside(width) ? Math.Max(h, button.Height) : h;
         }
 
         public override int MeasureHeight(int width)
         {
-            return Pad + RowHeight(width) + (Side(width) ? 0 : T.S(12) + button.Height) + Pad;
+            return Pad + RowHeight(width) + (ButtonBeside(width) ? 0 : T.S(12) + button.Height) + Pad;
         }
 
         protected override void LayoutChildren()
         {
             button.SetTheme(T);
             int row = RowHeight(Width);
-            button.Location = Side(Width)
+            button.Location = ButtonBeside(Width)
                 ? new Point(Width - Pad - button.Width, Pad + (row - button.Height) / 2)
                 : new Point(Pad, Pad + row + T.S(12));
         }

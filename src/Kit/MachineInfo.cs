@@ -38,13 +38,13 @@ namespace LanmeLio.Kit
             return m;
         }
 
-        static string Read(string key, string value)
+        static string Read(string key, string valueName)
         {
             try
             {
                 using (RegistryKey k = Registry.LocalMachine.OpenSubKey(key))
                 {
-                    string s = k == null ? null : Convert.ToString(k.GetValue(value), System.Globalization.CultureInfo.InvariantCulture);
+                    string s = k == null ? null : Convert.ToString(k.GetValue(valueName), System.Globalization.CultureInfo.InvariantCulture);
                     return string.IsNullOrWhiteSpace(s) ? null : s.Trim();
                 }
             }
