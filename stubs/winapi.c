@@ -21,7 +21,7 @@
 
 typedef int BOOL;
 typedef uint32_t DWORD;
-typedef struct { uint32_t a; uint16_t b, c; uint8_t d[8]; } GUID;
+typedef struct { uint32_t Data1; uint16_t Data2, Data3; uint8_t Data4[8]; } GUID;
 
 #define HANDLE_BASE 0x10000000L     /* a process handle is HANDLE_BASE + pid */
 #define SELF ((intptr_t)-1)         /* GetCurrentProcess's pseudo handle */
@@ -90,7 +90,7 @@ BOOL GetProcessTimes(intptr_t h, int64_t *creation, int64_t *exit, int64_t *kern
     return 1;
 }
 
-typedef struct { uint64_t ReadOps, WriteOps, OtherOps, ReadBytes, WriteBytes, OtherBytes; } IO_COUNTERS;
+typedef struct { uint64_t ReadOperationCount, WriteOperationCount, OtherOperationCount, ReadTransferCount, WriteTransferCount, OtherTransferCount; } IO_COUNTERS;
 
 BOOL GetProcessIoCounters(intptr_t h, IO_COUNTERS *c)
 {
@@ -103,10 +103,10 @@ BOOL GetProcessIoCounters(intptr_t h, IO_COUNTERS *c)
     memset(c, 0, sizeof *c);
     while (fgets(line, sizeof line, f))
     {
-        if (sscanf(line, "rchar: %llu", &v) == 1) { c->ReadBytes = v; found++; }
-        else if (sscanf(line, "wchar: %llu", &v) == 1) { c->WriteBytes = v; found++; }
-        else if (sscanf(line, "syscr: %llu", &v) == 1) c->ReadOps = v;
-        else if (sscanf(line, "syscw: %llu", &v) == 1) c->WriteOps = v;
+        if (sscanf(line, "rchar: %llu", &v) == 1) { c->ReadTransferCount = v; found++; }
+        else if (sscanf(line, "wchar: %llu", &v) == 1) { c->WriteTransferCount = v; found++; }
+        else if (sscanf(line, "syscr: %llu", &v) == 1) c->ReadOperationCount = v;
+        else if (sscanf(line, "syscw: %llu", &v) == 1) c->WriteOperationCount = v;
     }
     fclose(f);
     return found == 2;
@@ -202,7 +202,7 @@ static void list_batteries(DEVICES *list)
 #define DEVICE_PREFIX "\\\\?\\power_supply#"
 #define BATTERY_BASE 0x20000000L    /* a battery handle is BATTERY_BASE + the slot of its name */
 #define UNKNOWN 0xFFFFFFFFu         /* BATTERY_UNKNOWN_CAPACITY and _VOLTAGE */
-#define UNKNOWN_RATE ((int32_t)0x80000000)
+#define BATTERY_UNKNOWN_RATE ((int32_t)0x80000000)
 #define TAG 1
 
 static char opened[SLOTS][256];
@@ -317,7 +317,7 @@ BOOL DeviceIoControl(intptr_t h, DWORD code, void *in, int inSize, void *out, in
         st[1] = relative ? (sys_num(bat, "capacity", &v) ? (uint32_t)v : UNKNOWN) : milli(bat, "energy_now");
         st[2] = milli(bat, "voltage_now");
         uint32_t mw = relative ? UNKNOWN : milli(bat, "power_now");
-        ((int32_t *)st)[3] = mw == UNKNOWN ? UNKNOWN_RATE : discharging ? -(int32_t)mw : (int32_t)mw;
+        ((int32_t *)st)[3] = mw == UNKNOWN ? BATTERY_UNKNOWN_RATE : discharging ? -(int32_t)mw : (int32_t)mw;
         *returned = 16;
         return 1;
     }
@@ -328,7 +328,7 @@ void *LocalFree(void *p) { free(p); return NULL; }
 
 /* ---- setupapi: the present batteries, listed when asked for ---- */
 
-typedef struct { DWORD cbSize; GUID cls; DWORD flags; uintptr_t reserved; } DEVICE_INTERFACE_DATA;
+typedef struct { DWORD cbSize; GUID InterfaceClassGuid; DWORD Flags; uintptr_t Reserved; } SP_DEVICE_INTERFACE_DATA;
 
 intptr_t SetupDiGetClassDevsW(const GUID *cls, const uint16_t *enumerator, intptr_t hwnd, DWORD flags)
 {
@@ -337,23 +337,23 @@ intptr_t SetupDiGetClassDevsW(const GUID *cls, const uint16_t *enumerator, intpt
     return (intptr_t)list;
 }
 
-BOOL SetupDiEnumDeviceInterfaces(intptr_t devs, void *info, const GUID *cls, DWORD index, DEVICE_INTERFACE_DATA *did)
+BOOL SetupDiEnumDeviceInterfaces(intptr_t devs, void *info, const GUID *cls, DWORD index, SP_DEVICE_INTERFACE_DATA *did)
 {
     DEVICES *list = (DEVICES *)devs;
     if (index >= (DWORD)list->count) return 0;
-    did->cls = *cls;
-    did->flags = 1;          /* SPINT_ACTIVE */
-    did->reserved = index;
+    did->InterfaceClassGuid = *cls;
+    did->Flags = 1;          /* SPINT_ACTIVE */
+    did->Reserved = index;
     return 1;
 }
 
 /* SP_DEVICE_INTERFACE_DETAIL_DATA_W: cbSize, then the device path in UTF-16. */
-BOOL SetupDiGetDeviceInterfaceDetailW(intptr_t devs, DEVICE_INTERFACE_DATA *did, void *detail, DWORD size, DWORD *need, void *info)
+BOOL SetupDiGetDeviceInterfaceDetailW(intptr_t devs, SP_DEVICE_INTERFACE_DATA *did, void *detail, DWORD size, DWORD *need, void *info)
 {
     DEVICES *list = (DEVICES *)devs;
     char path[300];
-    if (did->reserved >= (uintptr_t)list->count) return 0;
-    int n = snprintf(path, sizeof path, "%s%s", DEVICE_PREFIX, list->names[did->reserved]);
+    if (did->Reserved >= (uintptr_t)list->count) return 0;
+    int n = snprintf(path, sizeof path, "%s%s", DEVICE_PREFIX, list->names[did->Reserved]);
     DWORD bytes = 4 + (n + 1) * 2;
     if (need) *need = bytes;
     if (!detail || size < bytes) return 0;
@@ -399,10 +399,10 @@ static GUID guid(const char *s)
     GUID g;
     unsigned b, c, d[8];
     memset(&g, 0, sizeof g);
-    if (sscanf(s, "%8x-%4x-%4x-%2x%2x-%2x%2x%2x%2x%2x%2x", &g.a, &b, &c, &d[0], &d[1], &d[2], &d[3], &d[4], &d[5], &d[6], &d[7]) == 11)
+    if (sscanf(s, "%8x-%4x-%4x-%2x%2x-%2x%2x%2x%2x%2x%2x", &g.Data1, &b, &c, &d[0], &d[1], &d[2], &d[3], &d[4], &d[5], &d[6], &d[7]) == 11)
     {
-        g.b = b; g.c = c;
-        for (int i = 0; i < 8; i++) g.d[i] = d[i];
+        g.Data2 = b; g.Data3 = c;
+        for (int i = 0; i < 8; i++) g.Data4[i] = d[i];
     }
     return g;
 }
